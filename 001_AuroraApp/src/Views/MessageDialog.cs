@@ -1,0 +1,60 @@
+/*
+ * Builds a fixed-width dialog that shows a message beside a colored icon badge and has a single
+ * confirming button. The message kind picks both the icon geometry and a theme brush key. The
+ * brush is looked up once and shared by the badge background and the icon stroke. Closing through
+ * the button sets DialogResult to true.
+ */
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Shapes;
+using Aurora.App.Services;
+
+namespace Aurora.App.Views;
+
+/// <summary>信息 / 警告 / 错误提示，带图形图标。</summary>
+public sealed class MessageDialog : DialogWindow
+{
+    public MessageDialog(string title, string message, MessageKind kind) : base(460)
+    {
+        SetTitle(title);
+        // Warning and Error share the same geometry and differ only by brush key. Any kind not
+        // listed, including an informational one, falls to the default pair.
+        var (geometry, brushKey) = kind switch
+        {
+            MessageKind.Success => ("M4 12 L9 17 L20 6", "Brush.Success"),
+            MessageKind.Warning => ("M12 3 L22 20 H2 Z M12 9 V14 M12 17 V18", "Brush.Warning"),
+            MessageKind.Error => ("M12 3 L22 20 H2 Z M12 9 V14 M12 17 V18", "Brush.Danger"),
+            _ => ("M12 3 A9 9 0 1 0 12 21 A9 9 0 1 0 12 3 Z M12 10 V16 M12 7 V8", "Brush.Primary")
+        };
+        // If the lookup does not yield a Brush, color is null, and the badge and icon are drawn
+        // without fill or stroke.
+        var color = TryResource(brushKey) as Brush;
+        var grid = new Grid();
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        var badge = new Border
+        {
+            Width = 34, Height = 34, CornerRadius = new CornerRadius(9),
+            Background = color, Opacity = 0.14, VerticalAlignment = VerticalAlignment.Top
+        };
+        var icon = new Path
+        {
+            Data = Geometry.Parse(geometry), Stroke = color, StrokeThickness = 1.9,
+            Width = 16, Height = 16, Stretch = Stretch.Uniform,
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
+        };
+        badge.Child = icon;
+        var text = BodyText(message);
+        text.Margin = new Thickness(12, 2, 0, 0);
+        grid.Children.Add(badge);
+        grid.Children.Add(text);
+        Grid.SetColumn(text, 1);
+        AddBody(grid);
+        AddButton("知道了", primary: true, () =>
+        {
+            DialogResult = true;
+            Close();
+        });
+    }
+}
