@@ -82,8 +82,8 @@ public interface IJavaService
         string? preferredPath = null, int? maxMajor = null);
 
     /// <summary>确保对应大版本的 Java 可用（必要时下载到 installRoot）。</summary>
-    Task<JavaRuntime?> EnsureAsync(int major, string installRoot,
-        IProgress<(string file, long received, long total)>? progress = null,
+    Task<JavaRuntime> EnsureAsync(int major, string installRoot,
+        IProgress<(string Stage, long Done, long Total)>? progress = null,
         CancellationToken ct = default);
 }
 

@@ -4,8 +4,6 @@
  */
 namespace Aurora.Core;
 
-public enum AccountKind { Offline, Microsoft, ThirdPartyYggdrasil }
-
 /// <summary>启动器里的一个账户。</summary>
 public sealed class Account
 {

@@ -786,7 +786,7 @@ public sealed class JavaService : IJavaService
 
     private static HttpClient CreateHttpClient()
     {
-        var client = new HttpClient
+        var client = new HttpClient(new RedirectHandler())
         {
             Timeout = TimeSpan.FromMinutes(10),
         };

@@ -35,3 +35,24 @@ public static class JsonNodeExtensions
     public static JsonArray? Arr(this JsonNode node, string key)
         => node is JsonObject o ? o[key] as JsonArray : null;
 }
+
+/// <summary>
+/// VersionRepository 用的静态读法：接受可空节点，转给 JsonNodeExtensions 的同名读取器。
+/// </summary>
+public static class JsonUtil
+{
+    public static JsonObject? ParseObject(string json) => JsonNode.Parse(json) as JsonObject;
+
+    public static string GetStr(JsonNode? node, string key, string fallback = "")
+        => node is null ? fallback : node.Str(key, fallback);
+
+    public static int GetInt(JsonNode? node, string key, int fallback = 0)
+        => node is null ? fallback : node.Int(key, fallback);
+
+    public static long GetLong(JsonNode? node, string key, long fallback = 0)
+        => node is null ? fallback : node.Long(key, fallback);
+
+    public static JsonObject? GetObj(JsonNode? node, string key) => node?.Obj(key);
+
+    public static JsonArray? GetArr(JsonNode? node, string key) => node?.Arr(key);
+}

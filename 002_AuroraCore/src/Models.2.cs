@@ -8,7 +8,7 @@ public sealed record LibraryArtifact(
     string? Sha1,
     long? Size,
     bool IsNative,
-    string? ExtractExclude);
+    string? ExtractExclude = null);
 
 /// <summary>Single Minecraft asset under objects/{hash[0:2]}/{hash}.</summary>
 public sealed record AssetObject(string Name, string Hash, long Size);

@@ -4,25 +4,6 @@
  */
 namespace Aurora.Core;
 
-/// <summary>
-/// 安装/启动 这类耗时流程的阶段枚举。
-/// </summary>
-public enum ProgressStage
-{
-    Idle,
-    ResolvingMetadata,
-    DownloadingClient,
-    DownloadingLibraries,
-    DownloadingAssets,
-    DownloadingNatives,
-    Extracting,
-    Installing,
-    Verifying,
-    Completed,
-    Failed,
-    Cancelled
-}
-
 /// <summary>进度快照。</summary>
 public sealed record ProgressSnapshot(
     ProgressStage Stage,

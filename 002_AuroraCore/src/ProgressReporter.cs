@@ -379,10 +379,10 @@ public sealed class ProgressReporter : IProgressReporter
             Stage: _stage,
             StageText: _stageText,
             Detail: _detail,
-            StageDone: _done,
-            StageTotal: _total,
+            Done: _done,
+            Total: _total,
             Overall: Math.Clamp(overall, 0, 1),
-            SpeedBytesPerSecond: ComputeSpeedLocked(now),
+            BytesPerSecond: ComputeSpeedLocked(now),
             FilesDone: _filesDone,
             FilesTotal: _filesTotal,
             Elapsed: _clock.Elapsed);
