@@ -134,7 +134,7 @@ public sealed class UiReporter : IProgressReporter
         {
             _current = _current with
             {
-                Stage = ProgressStage.Completed,
+                Stage = ProgressStage.Done,
                 StageText = "完成",
                 Overall = 1,
                 Done = _stageTotal > 0 ? _stageTotal : _current.Done,

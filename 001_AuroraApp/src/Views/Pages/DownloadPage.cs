@@ -6,6 +6,7 @@
  * loader versions and whether installing is allowed. A successful install reloads the list and can
  * store the version as the last one used before navigating home.
  */
+using System.IO;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
