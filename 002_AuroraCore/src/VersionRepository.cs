@@ -435,7 +435,7 @@ public sealed class VersionRepository
             {
                 Id = id,
                 BaseVersion = baseVersion.Length > 0 ? baseVersion : id,
-                Loader = loader,
+                Loader = loader switch { "fabric" => "Fabric", "quilt" => "Quilt", "forge" => "Forge", "neoforge" => "NeoForge", _ => loader },
                 LoaderVersion = DetectLoaderVersion(id, loader),
                 JsonPath = jsonPath
             }, File.GetLastWriteTimeUtc(jsonPath)));

@@ -59,8 +59,19 @@ public sealed class LauncherFacade
     public Task<JsonObject> ResolveAsync(string versionId, CancellationToken ct = default) =>
         Services.Repository.ResolveAsync(versionId, Config.GameDirectory, ct);
 
-    public List<InstalledVersion> ScanInstalled() =>
-        Services.Repository.ScanInstalled(Config.GameDirectory).ToList();
+    public List<InstalledVersion> ScanInstalled()
+    {
+        var list = Services.Repository.ScanInstalled(Config.GameDirectory).ToList();
+        // Play statistics live in the config, keyed by version id; isolation in the instance's own
+        // metadata.
+        foreach (var v in list)
+        {
+            v.PlayCount = Config.PlayCount.GetValueOrDefault(v.Id);
+            v.LastPlayedUnix = Config.LastPlayed.GetValueOrDefault(v.Id);
+            v.IsIsolated = Services.IsIsolated(v.Id);
+        }
+        return list;
+    }
 
     public bool IsInstalled(string versionId) =>
         Services.Repository.IsInstalled(Config.GameDirectory, versionId);
@@ -142,7 +153,7 @@ public sealed class LauncherFacade
             // Java 17 gives min(17, 21) = 17.
             runtime = await EnsureJavaAsync(Math.Min(required, maxHigher ?? required), reporter, ct);
         }
-        reporter.Begin(ProgressStage.Launch, "拼装启动参数", 0);
+        reporter.Begin(ProgressStage.Launching, "拼装启动参数", 0);
         var options = new LaunchOptions
         {
             MemoryMb = Config.MemoryMb,
@@ -215,11 +226,9 @@ public sealed class LauncherFacade
     public async Task<List<string>> InstallModAsync(string projectId, string projectType, string versionId,
         string gameVersion, string loader, IProgressReporter reporter, CancellationToken ct = default)
     {
-        // With isolation on, mods go under versions/<versionId> instead of the shared game
-        // directory.
-        var dir = Config.IsolateVersions
-            ? Path.Combine(Config.GameDirectory, "versions", versionId)
-            : Config.GameDirectory;
+        // With isolation on, or for an isolated instance, mods go under versions/<versionId>
+        // instead of the shared game directory.
+        var dir = Path.GetDirectoryName(Services.ModsDirectory(versionId, Config.IsolateVersions))!;
         return await Services.Modrinth.InstallAsync(projectId, projectType, dir, gameVersion, loader, reporter, ct);
     }
 

@@ -1,0 +1,92 @@
+using System.Text.Json.Nodes;
+using Aurora.App.Services;
+using Aurora.Core;
+
+namespace Aurora.Tests;
+
+public class AppServicesTests
+{
+    internal static AppServices NewServices()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "aurora-app-" + Guid.NewGuid().ToString("N"));
+        return AppServices.Create(AppConfig.Load(Path.Combine(root, "config.json")));
+    }
+
+    internal static void WriteVersion(string gameDir, string id, JsonObject json, bool isolatedInstance = false)
+    {
+        var dir = Path.Combine(gameDir, "versions", id);
+        Directory.CreateDirectory(dir);
+        json["id"] = id;
+        File.WriteAllText(Path.Combine(dir, id + ".json"), json.ToJsonString());
+        if (isolatedInstance) File.WriteAllText(Path.Combine(dir, "aurora-instance.json"), """{"isolated": true}""");
+    }
+
+    [Fact]
+    public void ConfigIsSavedAndLoadedByTheNextStart()
+    {
+        var config = NewServices().Config;
+        Assert.Equal(Path.Combine(Path.GetDirectoryName(config.FilePath)!, ".minecraft"), config.GameDirectory);
+        config.MemoryMb = 6144;
+        config.DownloadSource = "mirror";
+        config.Theme = "dark";
+        config.Accounts.Add(AccountRecord.CreateOffline("Alex"));
+        config.PlayCount["1.20.1"] = 2;
+        config.Save();
+
+        var loaded = AppConfig.Load(config.FilePath);
+        Assert.Equal((6144, "dark", "Alex", 2), (loaded.MemoryMb, loaded.Theme, loaded.CurrentAccount?.Name, loaded.PlayCount["1.20.1"]));
+        Assert.Equal(DownloadSource.Mirror, AppServices.Create(loaded).Downloader.Source);
+
+        File.WriteAllText(config.FilePath, "{ damaged");
+        Assert.Equal(4096, AppConfig.Load(config.FilePath).MemoryMb);
+    }
+
+    [Fact]
+    public void OfflineAccountHasTheNameBasedUuid()
+    {
+        var record = AccountRecord.CreateOffline("Notch");
+        var account = NewServices().ToCoreAccount(record);
+        Assert.Equal((AccountKind.Offline, "Notch", "b50ad385829d3141a2167e7d7539ba7f"), (account.Kind, account.Name, account.Uuid));
+        Assert.Equal("离线账户", record.KindText);
+    }
+
+    [Fact]
+    public void SaveCoreAccountReplacesTheSameAccountAndSelectsIt()
+    {
+        var services = NewServices();
+        services.Config.Accounts.Add(AccountRecord.CreateOffline("Steve"));
+        services.SaveCoreAccount(new Account { Kind = AccountKind.Microsoft, Uuid = "u1", Name = "Old", AccessToken = "t1" });
+        services.Config.SelectedAccount = 0;
+        services.SaveCoreAccount(new Account { Kind = AccountKind.Microsoft, Uuid = "u1", Name = "New", AccessToken = "t2" });
+
+        var loaded = AppConfig.Load(services.Config.FilePath);
+        Assert.Equal(2, loaded.Accounts.Count);
+        Assert.Equal(("New", "t2", "微软账户"), (loaded.CurrentAccount!.Name, loaded.CurrentAccount.AccessToken, loaded.CurrentAccount.KindText));
+    }
+
+    [Fact]
+    public async Task PrepareLaunchWithoutAccountFails()
+    {
+        var ex = await Assert.ThrowsAsync<LauncherException>(() =>
+            NewServices().Launcher.PrepareLaunchAsync("1.20.1", new ProgressReporter()));
+        Assert.Contains("没有可用账户", ex.Message);
+    }
+
+    [Fact]
+    public void ScanInstalledCarriesLoaderNamesPlayStatisticsAndIsolation()
+    {
+        var services = NewServices();
+        var game = services.Config.GameDirectory;
+        WriteVersion(game, "1.20.1", new JsonObject { ["mainClass"] = "net.minecraft.client.main.Main" });
+        WriteVersion(game, "fabric-loader-0.15.11-1.20.1", new JsonObject { ["inheritsFrom"] = "1.20.1", ["mainClass"] = "net.fabricmc.loader.impl.launch.knot.KnotClient" });
+        WriteVersion(game, "Pack", new JsonObject { ["inheritsFrom"] = "1.20.4", ["type"] = "neoforge" }, isolatedInstance: true);
+        services.Config.PlayCount["fabric-loader-0.15.11-1.20.1"] = 3;
+        services.Config.LastPlayed["fabric-loader-0.15.11-1.20.1"] = 1_700_000_000;
+
+        var byId = services.Launcher.ScanInstalled().ToDictionary(v => v.Id);
+        var fabric = byId["fabric-loader-0.15.11-1.20.1"];
+        Assert.Equal(("Fabric", "0.15.11", 3, 1_700_000_000L, false), (fabric.Loader, fabric.LoaderVersion, fabric.PlayCount, fabric.LastPlayedUnix, fabric.IsIsolated));
+        Assert.Equal(("原版", 0), (byId["1.20.1"].Loader, byId["1.20.1"].PlayCount));
+        Assert.Equal(("NeoForge", true), (byId["Pack"].Loader, byId["Pack"].IsIsolated));
+    }
+}
