@@ -399,7 +399,8 @@ public sealed class ModManager
             foreach (var node in list2)
             {
                 if (node is null) continue;
-                var s = node.GetValue<string>();
+                // 非字符串的作者项跳过，不让整个模组列表读取失败（与 fabric.mod.json 一致）
+                var s = node is JsonValue v && v.TryGetValue<string>(out var t) ? t : null;
                 if (!string.IsNullOrWhiteSpace(s))
                     authors.Add(s);
             }
