@@ -99,7 +99,7 @@ public class ProgressReporterTests
         r.Add(MiB);
         await Task.Delay(300);
         r.Add(MiB);
-        Assert.InRange(r.Current.BytesPerSecond, MiB / 3.0, MiB / 0.3);   // 1 MiB over at least 0.3 s
+        Assert.InRange(r.Current.BytesPerSecond, MiB / 3.0, 2 * MiB / 0.3);   // at most 2 MiB over at least 0.3 s
 
         await Task.Delay(1700);
         Assert.Equal(0, r.Current.BytesPerSecond);
