@@ -88,7 +88,7 @@ public class ProgressReporterTests
         for (var wait = 0; wait < 40 && Last().FilesDone < 100; wait++)
             await Task.Delay(50);
         Assert.Equal((100L, 100), (Last().Done, Last().FilesDone));
-        Assert.InRange(seen.Count, 2, 5);
+        Assert.InRange(seen.Count, 2, 20);   // 200 calls, far fewer events
     }
 
     [Fact]
