@@ -90,3 +90,41 @@ public class AppServicesTests
         Assert.Equal(("NeoForge", true), (byId["Pack"].Loader, byId["Pack"].IsIsolated));
     }
 }
+
+[Collection("Stubs")]
+public class AppServicesStubTests
+{
+    public AppServicesStubTests(StubFixture _) { }
+
+    [Fact]
+    public async Task PrepareLaunchWithAccountBuildsTheCommand()
+    {
+        var services = AppServicesTests.NewServices();
+        services.Config.Accounts.Add(AccountRecord.CreateOffline("Alex"));
+        var id = await services.Launcher.InstallVanillaAsync("1.20.1", new ProgressReporter());
+
+        var (command, java) = await services.Launcher.PrepareLaunchAsync(id, new ProgressReporter());
+        Assert.True(java.Major >= 17);
+        Assert.Equal((id, java.Path), (command.VersionId, command.JavaPath));
+        Assert.Contains("Alex", command.Arguments);
+        Assert.Contains(AccountRecord.CreateOffline("Alex").Uuid, command.Arguments);
+    }
+
+    [Theory]
+    [InlineData(false, false, false)]
+    [InlineData(true, false, true)]
+    [InlineData(false, true, true)]
+    public async Task InstallModGoesToTheModsDirectory(bool isolateSetting, bool isolatedInstance, bool own)
+    {
+        var services = AppServicesTests.NewServices();
+        var game = services.Config.GameDirectory;
+        services.Config.IsolateVersions = isolateSetting;
+        AppServicesTests.WriteVersion(game, "Pack", new JsonObject { ["inheritsFrom"] = "1.20.1" }, isolatedInstance);
+
+        var names = await services.Launcher.InstallModAsync("tiny-map", "mod", "Pack", "1.20.1", "fabric", new ProgressReporter());
+        var dir = services.Launcher.ModsDirectory("Pack");
+        Assert.Equal(own ? Path.Combine(game, "versions", "Pack", "mods") : Path.Combine(game, "mods"), dir);
+        Assert.Equal(names.Order(), services.Launcher.ScanMods("Pack").Select(m => m.FileName).Order());
+        Assert.Equal(2, names.Count);
+    }
+}

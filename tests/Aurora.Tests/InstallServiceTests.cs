@@ -60,10 +60,10 @@ public sealed class InstallServiceTests : IDisposable
     }
 
     [Theory]
-    [InlineData(InstallKind.Fabric, "1.20.1", null, "fabric-loader-0.15.11-1.20.1", "fabric")]
-    [InlineData(InstallKind.Quilt, "1.20.1", "0.25.0", "quilt-loader-0.25.0-1.20.1", "quilt")]
-    [InlineData(InstallKind.Forge, "1.20.1", "47.2.0", "1.20.1-forge-47.2.0", "forge")]
-    [InlineData(InstallKind.NeoForge, "1.20.4", null, "neoforge-20.4.237", "neoforge")]
+    [InlineData(InstallKind.Fabric, "1.20.1", null, "fabric-loader-0.15.11-1.20.1", "Fabric")]
+    [InlineData(InstallKind.Quilt, "1.20.1", "0.25.0", "quilt-loader-0.25.0-1.20.1", "Quilt")]
+    [InlineData(InstallKind.Forge, "1.20.1", "47.2.0", "1.20.1-forge-47.2.0", "Forge")]
+    [InlineData(InstallKind.NeoForge, "1.20.4", null, "neoforge-20.4.237", "NeoForge")]
     public async Task Loader_install_gives_the_loader_version(InstallKind kind, string mc, string? loader, string expected, string label)
     {
         var (_, repository, install) = Create();

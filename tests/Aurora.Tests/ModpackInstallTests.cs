@@ -80,7 +80,7 @@ public sealed class ModpackInstallTests : IDisposable
 
         var id = await packs.InstallMrpackAsync(pack, new ModpackInstallOptions { GameDirectory = GameDir });
 
-        var dir = await AssertInstanceAsync(repository, id, "1.20.1", "quilt");
+        var dir = await AssertInstanceAsync(repository, id, "1.20.1", "Quilt");
         Assert.Equal(jar, File.ReadAllBytes(Path.Combine(dir, "mods", "logging.jar")));
         Assert.False(File.Exists(Path.Combine(dir, "mods", "server-only.jar")));
         Assert.Equal("a", File.ReadAllText(Path.Combine(dir, "config", "a.txt")));
@@ -110,7 +110,7 @@ public sealed class ModpackInstallTests : IDisposable
             "https://cdn.modrinth.com/data/AurPck07/versions/PckFab01/aurora-starter-1.0.0.mrpack",
             new ModpackInstallOptions { GameDirectory = GameDir });
 
-        var dir = await AssertInstanceAsync(repository, id, "1.20.1", "fabric");
+        var dir = await AssertInstanceAsync(repository, id, "1.20.1", "Fabric");
         Assert.Equal(3, Directory.GetFiles(Path.Combine(dir, "mods"), "*.jar").Length);
         Assert.True(File.Exists(Path.Combine(dir, "options.txt")));
     }

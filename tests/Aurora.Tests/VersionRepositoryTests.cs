@@ -174,7 +174,7 @@ public sealed class VersionRepositoryTests : IDisposable
         Assert.Equal(17, VersionRepository.RequiredJavaMajor(merged));
         Assert.Equal(Path.Combine(game, "versions", "1.20.1", "1.20.1.jar"), merged["_clientJar"]!.GetValue<string>());
 
-        var fabric = Assert.Single(repo.ScanInstalled(game), v => v.Loader == "fabric");
+        var fabric = Assert.Single(repo.ScanInstalled(game), v => v.Loader == "Fabric");
         Assert.Equal(("1.20.1", "0.15.11"), (fabric.BaseVersion, fabric.LoaderVersion));
     }
 
