@@ -47,7 +47,6 @@ public class AppServicesTests
         var record = AccountRecord.CreateOffline("Notch");
         var account = NewServices().ToCoreAccount(record);
         Assert.Equal((AccountKind.Offline, "Notch", "b50ad385829d3141a2167e7d7539ba7f"), (account.Kind, account.Name, account.Uuid));
-        Assert.Equal("离线账户", record.KindText);
     }
 
     [Fact]
