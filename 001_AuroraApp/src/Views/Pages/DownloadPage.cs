@@ -229,7 +229,8 @@ public partial class DownloadPage : UserControl, IPageLifecycle, IThemed
     {
         ManifestItem? item = null;
         // Row buttons carry their ManifestItem in Tag. InstallButton has no such Tag, so it falls
-        // back to the current selection.
+        // back to the current selection. The loader box belongs to the selection, so a row button
+        // installs the plain game, as its state (disabled once installed) says.
         if (sender is Button button && button.Tag is ManifestItem tagged) item = tagged;
         item ??= _selected;
         if (item is null)
@@ -237,16 +238,15 @@ public partial class DownloadPage : UserControl, IPageLifecycle, IThemed
             PageContext.Toast("请先在左侧选择一个版本", ToastKind.Warning);
             return;
         }
-        await InstallAsync(item);
+        await InstallAsync(item, sender is Button { Tag: ManifestItem } ? InstallKind.Vanilla : SelectedKind);
     }
 
-    private async Task InstallAsync(ManifestItem item)
+    private async Task InstallAsync(ManifestItem item, InstallKind kind)
     {
-        var kind = SelectedKind;
         var loaderVersion = kind == InstallKind.Vanilla ? null : LoaderVersionBox.SelectedItem as string;
-        // A loader install needs a string version from LoaderVersionBox. If that is null, or is a
-        // string containing a space, the install stops with a warning.
-        if (kind != InstallKind.Vanilla && (loaderVersion is null || loaderVersion.Contains(' ')))
+        // A loader install needs a string version from LoaderVersionBox. If that is null, or the box
+        // holds a notice (an array) rather than the fetched list, the install stops with a warning.
+        if (kind != InstallKind.Vanilla && (loaderVersion is null || LoaderVersionBox.ItemsSource is not List<string>))
         {
             PageContext.Toast("还没有取得可用的加载器版本，请稍后再试", ToastKind.Warning);
             return;

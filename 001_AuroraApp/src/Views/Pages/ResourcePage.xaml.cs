@@ -192,7 +192,7 @@ public partial class ResourcePage : UserControl, IPageLifecycle
         {
             // One client per icon with a 15-second limit; any failure, timeout included, is
             // swallowed and the card stays without an icon.
-            using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+            using var client = new HttpClient(new RedirectHandler()) { Timeout = TimeSpan.FromSeconds(15) };
             var data = await client.GetByteArrayAsync(url);
             if (data.Length == 0) return;
             var bitmap = new BitmapImage();
@@ -221,7 +221,7 @@ public partial class ResourcePage : UserControl, IPageLifecycle
         // Uses the same active-install rule as InitFilters and ignores the page's filter boxes.
         var current = installed.FirstOrDefault(v => v.Id == PageContext.Services.Config.LastVersion) ?? installed[0];
         var gameVersion = card.ProjectType == "mod" ? current.BaseVersion : null;
-        var loader = current.Loader switch { "Fabric" => "fabric", "Quilt" => "quilt", "Forge" => "forge", "NeoForge" => "neoforge", _ => null };
+        var loader = card.ProjectType == "mod" ? current.Loader switch { "Fabric" => "fabric", "Quilt" => "quilt", "Forge" => "forge", "NeoForge" => "neoforge", _ => null } : null;
         // Mods need a mapped loader, so vanilla installs stop here; resource packs and shaders
         // continue with a null loader.
         if (card.ProjectType == "mod" && loader is null)
