@@ -56,11 +56,15 @@ public class AppServicesTests
         services.Config.Accounts.Add(AccountRecord.CreateOffline("Steve"));
         services.SaveCoreAccount(new Account { Kind = AccountKind.Microsoft, Uuid = "u1", Name = "Old", AccessToken = "t1" });
         services.Config.SelectedAccount = 0;
-        services.SaveCoreAccount(new Account { Kind = AccountKind.Microsoft, Uuid = "u1", Name = "New", AccessToken = "t2" });
+        var expires = DateTimeOffset.Now.AddHours(1);
+        services.SaveCoreAccount(new Account { Kind = AccountKind.Microsoft, Uuid = "u1", Name = "New", AccessToken = "t2",
+            RefreshToken = "r2", ExpiresAt = expires, SkinModel = "slim", Xuid = "x2" });
 
         var loaded = AppConfig.Load(services.Config.FilePath);
         Assert.Equal(2, loaded.Accounts.Count);
         Assert.Equal(("New", "t2", "微软账户"), (loaded.CurrentAccount!.Name, loaded.CurrentAccount.AccessToken, loaded.CurrentAccount.KindText));
+        var account = services.ToCoreAccount(loaded.CurrentAccount);
+        Assert.Equal(("r2", expires, "slim", "x2"), (account.RefreshToken, account.ExpiresAt, account.SkinModel, account.Xuid));
     }
 
     [Fact]
@@ -107,6 +111,15 @@ public class AppServicesStubTests
         Assert.Equal((id, java.Path), (command.VersionId, command.JavaPath));
         Assert.Contains("Alex", command.Arguments);
         Assert.Contains(AccountRecord.CreateOffline("Alex").Uuid, command.Arguments);
+    }
+
+    [Fact]
+    public async Task DownloadedJavaIsFoundByTheNextDetection()
+    {
+        var services = AppServicesTests.NewServices();
+        var runtime = await services.Launcher.EnsureJavaAsync(21, new ProgressReporter());
+        Assert.StartsWith(services.Config.RuntimeDirectory, runtime.Path);
+        Assert.Contains(services.Launcher.DetectJava(), r => r.Path == runtime.Path);
     }
 
     [Theory]

@@ -1,7 +1,8 @@
 /*
  * One saved account as the config keeps it: what the account list shows (name, kind, server) and
- * what a launch needs (UUID, token, Xbox user id). Offline accounts get the UUID that servers in
- * offline mode give the same name: version 3 of MD5("OfflinePlayer:" + name).
+ * what a launch needs (UUID, token, Xbox user id), with the sign-in's refresh token, expiry and skin
+ * model kept as Core.Account has them. Offline accounts get the UUID that servers in offline mode
+ * give the same name: version 3 of MD5("OfflinePlayer:" + name).
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -17,6 +18,9 @@ public sealed class AccountRecord
     public string Name { get; set; } = "";
     public string Uuid { get; set; } = "";
     public string AccessToken { get; set; } = "";
+    public string? RefreshToken { get; set; }
+    public DateTimeOffset? ExpiresAt { get; set; }
+    public string? SkinModel { get; set; }
     public string? AuthServer { get; set; }
     public string? Xuid { get; set; }
 

@@ -56,6 +56,9 @@ public sealed class AppServices
         Name = record.Name,
         Uuid = record.Uuid,
         AccessToken = record.AccessToken,
+        RefreshToken = record.RefreshToken,
+        ExpiresAt = record.ExpiresAt,
+        SkinModel = record.SkinModel,
         AuthServer = record.AuthServer,
         Xuid = record.Xuid
     };
@@ -69,6 +72,9 @@ public sealed class AppServices
             Name = account.Name,
             Uuid = account.Uuid,
             AccessToken = account.AccessToken,
+            RefreshToken = account.RefreshToken,
+            ExpiresAt = account.ExpiresAt,
+            SkinModel = account.SkinModel,
             AuthServer = account.AuthServer,
             Xuid = account.Xuid
         };

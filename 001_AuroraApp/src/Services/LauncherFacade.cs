@@ -114,8 +114,9 @@ public sealed class LauncherFacade
 
     // ===== Java =====
 
+    /// <summary>With no Java chosen, the runtimes downloaded under RuntimeDirectory are found too.</summary>
     public IReadOnlyList<JavaRuntime> DetectJava(string? extra = null) =>
-        Services.Java.Detect(extra ?? (string.IsNullOrEmpty(Config.JavaPath) ? null : Config.JavaPath));
+        Services.Java.Detect(extra ?? (string.IsNullOrEmpty(Config.JavaPath) ? Config.RuntimeDirectory : Config.JavaPath));
 
     public async Task<JavaRuntime> EnsureJavaAsync(int major, IProgressReporter reporter, CancellationToken ct = default)
     {

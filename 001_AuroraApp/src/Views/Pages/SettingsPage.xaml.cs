@@ -203,9 +203,9 @@ public partial class SettingsPage : UserControl, IPageLifecycle
         {
             var cfg = PageContext.Services.Config;
             // Detection runs on a worker thread; the await returns to the UI thread, where the
-            // list is filled. A saved JavaPath is passed in, an empty one as null.
-            _javaRuntimes = await Task.Run(() =>
-                PageContext.Services.Java.Detect(string.IsNullOrEmpty(cfg.JavaPath) ? null : cfg.JavaPath));
+            // list is filled. The facade passes a saved JavaPath, or else the downloaded runtimes'
+            // folder.
+            _javaRuntimes = await Task.Run(() => PageContext.Launcher.DetectJava());
             // Index 0 always means automatic selection, so runtime i is shown at index i + 1.
             var items = new List<string> { "自动选择（推荐）" };
             items.AddRange(_javaRuntimes.Select(r => $"Java {r.Major} · {r.Vendor} · {r.Path}"));
