@@ -735,6 +735,11 @@ public sealed class ModpackService : IModpackService
                 continue;
             }
 
+            // CurseForge packs keep the game's files under overrides/, MultiMC ones under
+            // .minecraft/ (or minecraft/); those land in the instance folder itself.
+            string? top = new[] { "overrides/", ".minecraft/", "minecraft/" }.FirstOrDefault(p => rel.StartsWith(p, StringComparison.OrdinalIgnoreCase));
+            rel = top is null ? rel : rel[top.Length..];
+
             // Every entry goes through SafeCombine, so a path with '..', a colon or a root fails
             // the whole install instead of being skipped.
             string destination = SafeCombine(instanceDir, rel);
@@ -850,11 +855,11 @@ public sealed class ModpackService : IModpackService
     private static void AddOverrides(ZipArchive zip, string instanceDir, string instanceName, IProgressReporter? reporter, CancellationToken ct)
     {
         // Top-level folders and files excluded from export: logs, saves, screenshots, caches, game
-        // libraries and versions, launcher files, and the instance metadata file. They are matched
-        // case-insensitively on the first path segment only.
+        // libraries and versions, the natives the launch extracts, launcher files, and the instance
+        // metadata file. They are matched case-insensitively on the first path segment only.
         HashSet<string> skipTop = new(StringComparer.OrdinalIgnoreCase)
         {
-            "logs", "crash-reports", "saves", "screenshots", "libraries", "versions", ".cache", ".mixin.out", MetadataFileName,
+            "logs", "crash-reports", "saves", "screenshots", "libraries", "versions", "natives", ".cache", ".mixin.out", MetadataFileName,
             "usercache.json", "launcher_profiles.json",
         };
 

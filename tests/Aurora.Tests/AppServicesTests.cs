@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text.Json.Nodes;
 using Aurora.App.Services;
 using Aurora.Core;
@@ -125,5 +126,57 @@ public class AppServicesStubTests
         Assert.Equal(own ? Path.Combine(game, "versions", "Pack", "mods") : Path.Combine(game, "mods"), dir);
         Assert.Equal(names.Order(), services.Launcher.ScanMods("Pack").Select(m => m.FileName).Order());
         Assert.Equal(2, names.Count);
+    }
+
+    [Fact]
+    public async Task StartGameReportsExitsSavesStatisticsAndFindsItsLog()
+    {
+        var services = AppServicesTests.NewServices();
+        services.Config.Accounts.Add(AccountRecord.CreateOffline("Alex"));
+        var id = await services.Launcher.InstallVanillaAsync("1.20.1", new ProgressReporter());
+        var (command, _) = await services.Launcher.PrepareLaunchAsync(id, new ProgressReporter());
+        var exits = new System.Collections.Concurrent.ConcurrentDictionary<string, int>();
+        services.Launcher.GameExited += (session, code) => exits[session.VersionId] = code;
+
+        var game = services.Launcher.StartGame(command);
+        // Stopping a running game, as the home page does: kill its process; the exit is reported.
+        var running = services.Launcher.StartGame(new LaunchCommand { JavaPath = "sleep", Arguments = { "60" }, WorkingDirectory = services.Config.GameDirectory, VersionId = "stop" });
+        System.Diagnostics.Process.GetProcessById(running.ProcessId).Kill(entireProcessTree: true);
+        for (var i = 0; i < 300 && exits.Count < 2; i++) await Task.Delay(100);
+
+        Assert.Equal(0, exits[id]);
+        Assert.NotEqual(0, exits["stop"]);
+        File.WriteAllText(Path.Combine(services.Config.LogDirectory, "launch-1.20.1-forge-47.2.0-20991231-000000-000.log"), "");
+        Assert.Equal(game.LogPath, services.Launcher.LatestLog(id));
+        var loaded = AppConfig.Load(services.Config.FilePath);
+        Assert.Equal(1, loaded.PlayCount[id]);
+        Assert.InRange(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - loaded.LastPlayed[id], 0, 60);
+    }
+
+    [Fact]
+    public async Task ModpackImportRunsIsolatedAndExportsThroughTheFacade()
+    {
+        var services = AppServicesTests.NewServices();
+        services.Config.Accounts.Add(AccountRecord.CreateOffline("Alex"));
+        var root = Path.GetDirectoryName(services.Config.FilePath)!;
+        var pack = Path.Combine(root, "pack.zip");
+        using (var zip = ZipFile.Open(pack, ZipArchiveMode.Create))
+        {
+            using (var w = new StreamWriter(zip.CreateEntry("manifest.json").Open())) w.Write("""{"minecraft": {"version": "1.20.1"}}""");
+            using (var w = new StreamWriter(zip.CreateEntry("overrides/config/a.txt").Open())) w.Write("a");
+        }
+
+        var id = await services.Launcher.InstallModpackAsync(pack, "Pack", new ProgressReporter());
+        var (command, _) = await services.Launcher.PrepareLaunchAsync(id, new ProgressReporter());
+        var dir = Path.Combine(services.Config.GameDirectory, "versions", id);
+        Assert.Equal(dir, command.WorkingDirectory);
+        Assert.True(File.Exists(Path.Combine(dir, "config", "a.txt")));
+
+        File.WriteAllText(Path.Combine(dir, "natives", "x.dll"), "");
+        var output = Path.Combine(root, "out.mrpack");
+        await services.Launcher.ExportModpackAsync(id, output, new ProgressReporter());
+        using (var exported = ZipFile.OpenRead(output))
+            Assert.Equal(new[] { "modrinth.index.json", "overrides/config/a.txt" }, exported.Entries.Select(e => e.FullName).Order());
+        await Assert.ThrowsAsync<LauncherException>(() => services.Launcher.ExportModpackAsync("missing", output, new ProgressReporter()));
     }
 }

@@ -9,8 +9,10 @@
  */
 using System.IO;
 using System.Net.Http;
+using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Aurora.Core;
 
 namespace Aurora.App.Services;
@@ -194,6 +196,14 @@ public sealed class LauncherFacade
     public GameSession StartGame(LaunchCommand command)
     {
         var session = Services.LaunchService.Launch(command, Config.LogDirectory);
+        // The Exited handler treats only code 0 as a normal exit; any other code is reported
+        // together with its value. It is attached first, so a game that fails at once is still
+        // reported.
+        session.Exited += code =>
+        {
+            StatusChanged?.Invoke(code == 0 ? "游戏已退出" : $"游戏异常退出（代码 {code}）");
+            GameExited?.Invoke(session, code);
+        };
         // Play time is stored as Unix seconds keyed by version id, and the play count starts from
         // 0 for a version that has never been played.
         Config.LastPlayed[command.VersionId] = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -201,13 +211,6 @@ public sealed class LauncherFacade
         // Statistics are saved as soon as the process starts, not on exit, so they persist even if
         // the launcher closes while the game runs.
         Config.Save();
-        // The Exited handler treats only code 0 as a normal exit; any other code is reported
-        // together with its value.
-        session.Exited += code =>
-        {
-            StatusChanged?.Invoke(code == 0 ? "游戏已退出" : $"游戏异常退出（代码 {code}）");
-            GameExited?.Invoke(session, code);
-        };
         GameStarted?.Invoke(session);
         StatusChanged?.Invoke("游戏运行中：" + command.VersionId);
         return session;
@@ -254,7 +257,7 @@ public sealed class LauncherFacade
         var method = Services.Modpacks.GetType().GetMethod("ExportMrpackAsync");
         if (method == null)
             throw new LauncherException("当前整合包服务不支持导出（缺少 ExportMrpackAsync）。");
-        var outcome = method.Invoke(Services.Modpacks, new object?[] { instanceDir, outputPath, reporter, ct });
+        var outcome = method.Invoke(Services.Modpacks, BindingFlags.DoNotWrapExceptions, null, new object?[] { instanceDir, outputPath, reporter, ct }, null);
         // The result is awaited only if the invoked method returns a Task; otherwise the call
         // completes synchronously.
         if (outcome is Task t) await t;
@@ -273,8 +276,10 @@ public sealed class LauncherFacade
         try
         {
             // Matches files named launch-<versionId>-*.log and returns the newest by last write
-            // time, or null when none match.
+            // time, or null when none match; the time part must follow the id, so "1.20.1" does not
+            // take the log of "1.20.1-forge-47.2.0".
             return Directory.GetFiles(Config.LogDirectory, "launch-" + versionId + "-*.log")
+                .Where(f => Regex.IsMatch(Path.GetFileName(f), "^launch-" + Regex.Escape(versionId) + @"-\d{8}-\d{6}-\d{3}\.log$"))
                 .OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
         }
         catch

@@ -150,9 +150,10 @@ public partial class HomePage : UserControl, IPageLifecycle, IThemed, IAccountAw
         StateLabel.Text = _launching ? "正在准备" : "已就绪";
         HeroMeta.Text = "基础版本 " + item.BaseVersion + " · 上次启动 " + Ui.FormatRelative(item.LastPlayed);
         DetailLoader.Text = item.Loader == "原版" ? "原版（Vanilla）" : item.Loader + " " + item.LoaderVersion;
-        // With isolated versions each version uses versions/<id> under the game directory,
-        // otherwise all share the game directory; OpenGameDir_Click applies the same rule.
-        DetailDir.Text = PageContext.Services.Config.IsolateVersions
+        // With isolated versions (or an isolated modpack instance) each version uses versions/<id>
+        // under the game directory, otherwise all share the game directory; OpenGameDir_Click
+        // applies the same rule.
+        DetailDir.Text = PageContext.Services.Config.IsolateVersions || PageContext.Services.IsIsolated(item.Id)
             ? System.IO.Path.Combine(PageContext.Services.Config.GameDirectory, "versions", item.Id)
             : PageContext.Services.Config.GameDirectory;
         StatLaunchCount.Text = item.PlayCount.ToString();
@@ -359,7 +360,7 @@ public partial class HomePage : UserControl, IPageLifecycle, IThemed, IAccountAw
     private void OpenGameDir_Click(object sender, RoutedEventArgs e)
     {
         var dir = _selected is null ? PageContext.Services.Config.GameDirectory
-            : PageContext.Services.Config.IsolateVersions ? System.IO.Path.Combine(PageContext.Services.Config.GameDirectory, "versions", _selected.Id)
+            : PageContext.Services.Config.IsolateVersions || PageContext.Services.IsIsolated(_selected.Id) ? System.IO.Path.Combine(PageContext.Services.Config.GameDirectory, "versions", _selected.Id)
             : PageContext.Services.Config.GameDirectory;
         // CreateDirectory does nothing if the folder exists, so it opens even before the first
         // launch.
