@@ -774,12 +774,17 @@ public sealed class ModpackService : IModpackService
         // The display name falls back from displayName to name to the instance folder's own name.
         // Trimming the trailing separators keeps Path.GetFileName from returning an empty string.
         string displayName = meta.Str("displayName", meta.Str("name", Path.GetFileName(instanceDir.TrimEnd('\\', '/'))));
-        string mcVersion = meta.Str("mcVersion", "");
-        string loaderKindText = meta.Str("loaderKind", meta.Str("loader", "Vanilla"));
+        // A version that is not a modpack instance has no metadata; its own version json then gives
+        // the game version and the loader.
+        string folder = Path.GetFileName(instanceDir.TrimEnd('\\', '/'));
+        JsonObject own = ReadJsonFile(Path.Combine(instanceDir, folder + ".json"));
+        string ownLoader = VersionRepository.DetectLoader(folder, own);
+        string mcVersion = meta.Str("mcVersion", own.Str("inheritsFrom", own.Str("id", "")));
+        string loaderKindText = meta.Str("loaderKind", meta.Str("loader", ownLoader));
         // The loader text is parsed case-insensitively. loaderKind wins over loader, and any
         // unrecognised text exports as a vanilla pack with no loader dependency.
         InstallKind loaderKind = Enum.TryParse(loaderKindText, true, out InstallKind parsedKind) ? parsedKind : InstallKind.Vanilla;
-        string loaderVersion = meta.Str("loaderVersion", "");
+        string loaderVersion = meta.Str("loaderVersion", VersionRepository.DetectLoaderVersion(folder, ownLoader));
         // A missing or blank versionId becomes "1.0.0", so the exported index always carries a
         // version.
         string versionId = meta.Str("versionId", "1.0.0");
@@ -873,8 +878,8 @@ public sealed class ModpackService : IModpackService
                 continue;
             }
 
-            // 跳过实例版本 json（整合包由加载器自行提供）、被禁用的模组。
-            if (rel.Equals(instanceName + ".json", StringComparison.OrdinalIgnoreCase))
+            // 跳过实例版本 json 与客户端 jar（整合包由加载器自行提供）、被禁用的模组。
+            if (rel.Equals(instanceName + ".json", StringComparison.OrdinalIgnoreCase) || rel.Equals(instanceName + ".jar", StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }

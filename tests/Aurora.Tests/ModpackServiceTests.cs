@@ -63,4 +63,23 @@ public sealed class ModpackServiceTests : IDisposable
         var service = new ModpackService(NoServer.Create<IDownloader>(), NoServer.Create<IInstallService>(), _root);
         await Assert.ThrowsAsync<LauncherException>(() => service.ExportMrpackAsync(Path.Combine(_root, "nope"), Path.Combine(_root, "x.mrpack")));
     }
+
+    [Fact]
+    public async Task ExportOfAPlainVersionTakesTheGameAndLoaderFromItsJsonAndLeavesItsJar()
+    {
+        var id = "1.20.1-forge-47.2.0";
+        var dir = Path.Combine(_root, "versions", id);
+        Directory.CreateDirectory(Path.Combine(dir, "mods"));
+        File.WriteAllText(Path.Combine(dir, id + ".json"), $$"""{"id":"{{id}}","inheritsFrom":"1.20.1"}""");
+        File.WriteAllText(Path.Combine(dir, id + ".jar"), "");
+        File.WriteAllText(Path.Combine(dir, "mods", "a.jar"), "");
+        var output = Path.Combine(_root, "pack.mrpack");
+        var service = new ModpackService(NoServer.Create<IDownloader>(), NoServer.Create<IInstallService>(), _root);
+
+        await service.ExportMrpackAsync(dir, output);
+        using var zip = ZipFile.OpenRead(output);
+        Assert.Equal(new[] { "modrinth.index.json", "overrides/mods/a.jar" }, zip.Entries.Select(e => e.FullName).Order());
+        var dependencies = JsonNode.Parse(zip.GetEntry("modrinth.index.json")!.Open())!["dependencies"];
+        Assert.True(JsonNode.DeepEquals(JsonNode.Parse("""{"minecraft":"1.20.1","forge":"47.2.0"}"""), dependencies), dependencies!.ToJsonString());
+    }
 }

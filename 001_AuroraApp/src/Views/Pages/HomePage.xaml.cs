@@ -47,6 +47,8 @@ public partial class HomePage : UserControl, IPageLifecycle, IThemed, IAccountAw
         VersionList.ItemsSource = _items;
         Loaded += (_, _) => Reload();
         PageContext.Launcher.GameExited += OnGameExited;
+        // A game started from the instances page becomes the session Play_Click can stop.
+        PageContext.Launcher.GameStarted += session => _session = session;
     }
 
     /// <summary>
