@@ -122,11 +122,16 @@ public sealed class LauncherFacade
     public async Task<JavaRuntime> EnsureJavaAsync(int major, IProgressReporter reporter, CancellationToken ct = default)
     {
         StatusChanged?.Invoke($"正在准备 Java {major}");
+        long reported = 0;
         var runtime = await Services.Java.EnsureAsync(major, Config.RuntimeDirectory,
             new Progress<(string label, long done, long total)>(p =>
             {
+                // The service reports the bytes done so far while Add takes increments: the stage
+                // opens once and each report adds what came since the one before.
+                var before = p.total > 0 ? Interlocked.Exchange(ref reported, p.done) : -1;
+                if (before == 0) reporter.Begin(ProgressStage.Java, $"下载 Java {major}", p.total);
                 reporter.SetDetail(p.label);
-                if (p.total > 0) { reporter.Begin(ProgressStage.Java, $"下载 Java {major}", p.total); reporter.Add(p.done); }
+                if (before >= 0) reporter.Add(p.done - before);
             }), ct);
         StatusChanged?.Invoke($"Java {major} 就绪（{runtime.Vendor} {runtime.Version}）");
         return runtime;
