@@ -1,5 +1,5 @@
 // Stand-in builder: compiles the stand-in Java programs under stubs/java with this machine's JDK
-// when first needed (the game, the loaders' main classes, the Forge/NeoForge installer, the
+// when the stand-in starts (the game, the loaders' main classes, the Forge/NeoForge installer, the
 // authlib-injector agent) and packs them, and the stand-in JRE, into jars and zips.
 using System.Diagnostics;
 using System.IO.Compression;

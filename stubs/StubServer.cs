@@ -10,6 +10,8 @@ public static class StubServer
     /// <summary>Builds, maps and starts the stand-in on <paramref name="url"/> (a loopback address).</summary>
     public static WebApplication Start(string url)
     {
+        // Compiles the Java stand-ins with this machine's JDK now, not on the first request.
+        JavaStandIns.AuthlibAgentJar();
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.UseUrls(url);
