@@ -7,7 +7,6 @@
  */
 using System.IO;
 using System.Net.Http;
-using System.Text.Json.Nodes;
 using Aurora.Core;
 
 namespace Aurora.App.Services;
@@ -86,9 +85,7 @@ public sealed class AppServices
     }
 
     /// <summary>整合包实例在 aurora-instance.json 里标记 "isolated": true。</summary>
-    public bool IsIsolated(string versionId) =>
-        FileUtil.ReadJsonNode(Path.Combine(Config.GameDirectory, "versions", versionId, "aurora-instance.json"), null)
-            is JsonObject meta && meta.Bool("isolated");
+    public bool IsIsolated(string versionId) => Aurora.Core.LaunchService.IsIsolatedInstance(Config.GameDirectory, versionId);
 
     /// <summary>隔离时（设置开启或实例自身标记）用 versions/&lt;id&gt;/mods，否则用游戏目录下的 mods。</summary>
     public string ModsDirectory(string versionId, bool isolate) =>
