@@ -36,10 +36,16 @@ public static class JavaStandIns
         Jar(new[] { Class(InstallerMain), ("install.properties", Encoding.UTF8.GetBytes("id=" + id + "\n")), ("install.json", versionJson) }
             .Concat(libraries.Select(l => ("maven/" + l.Path, l.Bytes))), InstallerMain);
 
-    /// <summary>The JRE zip: <c>top/bin/java.exe</c> and <c>javaw.exe</c> are shell scripts handing on to this machine's java.</summary>
+    /// <summary>
+    /// The JRE zip: <c>top/bin/java.exe</c> and <c>javaw.exe</c> are shell scripts handing on to this
+    /// machine's java; asked for its settings, one names its own folder as java.home, so two unpacked
+    /// runtimes stay two.
+    /// </summary>
     public static byte[] JreZip(string top)
     {
-        var script = Encoding.UTF8.GetBytes("#!/bin/sh\n# stand-in JRE: hands on to this machine's java\nexec java \"$@\"\n");
+        var script = Encoding.UTF8.GetBytes("#!/bin/sh\n# stand-in JRE: hands on to this machine's java\n"
+            + "case \"$1\" in -XshowSettings*) set -- -Djava.home=\"$(cd \"$(dirname \"$0\")/..\" && pwd)\" \"$@\";; esac\n"
+            + "exec java \"$@\"\n");
         return Zip(new[] { ($"{top}/bin/java.exe", script), ($"{top}/bin/javaw.exe", script) }, executable: true);
     }
 

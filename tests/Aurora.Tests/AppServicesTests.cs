@@ -115,12 +115,24 @@ public class AppServicesStubTests
     }
 
     [Fact]
-    public async Task DownloadedJavaIsFoundByTheNextDetection()
+    public async Task DownloadedJavaIsFoundByTheNextDetectionBesideTheChosenOne()
     {
         var services = AppServicesTests.NewServices();
+        services.Config.JavaPath = (await services.Launcher.EnsureJavaAsync(17, new ProgressReporter())).Path;
         var runtime = await services.Launcher.EnsureJavaAsync(21, new ProgressReporter());
         Assert.StartsWith(services.Config.RuntimeDirectory, runtime.Path);
-        Assert.Contains(services.Launcher.DetectJava(), r => r.Path == runtime.Path);
+        var paths = services.Launcher.DetectJava().Select(r => r.Path).ToList();
+        Assert.Single(paths, runtime.Path);
+        Assert.Single(paths, services.Config.JavaPath);
+    }
+
+    [Fact]
+    public async Task ForgeInstallRunsOnTheDownloadedJava()
+    {
+        var services = AppServicesTests.NewServices();
+        await services.Launcher.EnsureJavaAsync(17, new ProgressReporter());
+        var id = await services.Launcher.InstallLoaderAsync("1.20.1", InstallKind.Forge, "47.1.0", new ProgressReporter());
+        Assert.Contains(services.Launcher.ScanInstalled(), v => v.Id == id && v.Loader == "Forge");
     }
 
     [Theory]

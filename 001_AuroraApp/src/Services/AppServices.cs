@@ -35,7 +35,8 @@ public sealed class AppServices
         Downloader = new Downloader { Source = config.Source };
         Repository = new VersionRepository(Downloader, config.CacheDirectory);
         Java = new JavaService();
-        InstallService = new InstallService(Downloader, Repository, Java, config.CacheDirectory);
+        // An installer with no Java named runs on one the launcher knows: downloaded or chosen in settings.
+        InstallService = new InstallService(Downloader, Repository, Java, config.CacheDirectory, () => Launcher.DetectJava());
         LaunchService = new LaunchService(Repository, Downloader, config.CacheDirectory);
         Accounts = new AccountService(http);
         Modrinth = new ModrinthClient(Downloader, http);

@@ -116,9 +116,15 @@ public sealed class LauncherFacade
 
     // ===== Java =====
 
-    /// <summary>With no Java chosen, the runtimes downloaded under RuntimeDirectory are found too.</summary>
-    public IReadOnlyList<JavaRuntime> DetectJava(string? extra = null) =>
-        Services.Java.Detect(extra ?? (string.IsNullOrEmpty(Config.JavaPath) ? Config.RuntimeDirectory : Config.JavaPath));
+    /// <summary>The runtimes downloaded under RuntimeDirectory are always found, and the chosen Java too, once each.</summary>
+    public IReadOnlyList<JavaRuntime> DetectJava(string? extra = null)
+    {
+        var found = Services.Java.Detect(extra ?? Config.RuntimeDirectory);
+        return extra != null || string.IsNullOrEmpty(Config.JavaPath)
+               || found.Any(r => string.Equals(r.Path, Config.JavaPath, StringComparison.OrdinalIgnoreCase))
+            ? found
+            : found.Concat(Services.Java.Detect(Config.JavaPath)).DistinctBy(r => r.Path, StringComparer.OrdinalIgnoreCase).ToList();
+    }
 
     public async Task<JavaRuntime> EnsureJavaAsync(int major, IProgressReporter reporter, CancellationToken ct = default)
     {

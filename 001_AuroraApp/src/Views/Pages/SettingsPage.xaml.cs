@@ -203,8 +203,7 @@ public partial class SettingsPage : UserControl, IPageLifecycle
         {
             var cfg = PageContext.Services.Config;
             // Detection runs on a worker thread; the await returns to the UI thread, where the
-            // list is filled. The facade passes a saved JavaPath, or else the downloaded runtimes'
-            // folder.
+            // list is filled. The facade lists the downloaded runtimes' folder and a saved JavaPath.
             _javaRuntimes = await Task.Run(() => PageContext.Launcher.DetectJava());
             // Index 0 always means automatic selection, so runtime i is shown at index i + 1.
             var items = new List<string> { "自动选择（推荐）" };
