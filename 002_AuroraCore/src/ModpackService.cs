@@ -38,7 +38,7 @@ public sealed class ModpackService : IModpackService
     /// Per-instance metadata file. It is written at the end of an install. Version-json scanning
     /// uses it to tell instance folders apart from plain version folders, and export leaves it out.
     /// </summary>
-    internal const string MetadataFileName = "aurora-instance.json";
+    public const string MetadataFileName = "aurora-instance.json";
     /// <summary>
     /// Mods whose file names end with this suffix under mods/ are left out of exported packs.
     /// </summary>

@@ -135,6 +135,21 @@ public class AppServicesStubTests
         Assert.Contains(services.Launcher.ScanInstalled(), v => v.Id == id && v.Loader == "Forge");
     }
 
+    [Fact]
+    public async Task ForgeZipPackInstallsOnTheDownloadedJavaAndIsListedAsForge()
+    {
+        var services = AppServicesTests.NewServices();
+        await services.Launcher.EnsureJavaAsync(17, new ProgressReporter());
+        var pack = Path.Combine(Path.GetDirectoryName(services.Config.FilePath)!, "forge.zip");
+        using (var zip = ZipFile.Open(pack, ZipArchiveMode.Create))
+        using (var w = new StreamWriter(zip.CreateEntry("manifest.json").Open()))
+            w.Write("""{"minecraft": {"version": "1.20.1", "modLoaders": [{"id": "forge-47.2.0"}]}}""");
+
+        var id = await services.Launcher.InstallModpackAsync(pack, "Forge Pack", new ProgressReporter());
+        var instance = services.Launcher.ScanInstalled().Single(v => v.Id == id);
+        Assert.Equal(("Forge", "47.2.0", true), (instance.Loader, instance.LoaderVersion, instance.IsIsolated));
+    }
+
     [Theory]
     [InlineData(false, false, false)]
     [InlineData(true, false, true)]

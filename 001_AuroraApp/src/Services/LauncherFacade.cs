@@ -64,13 +64,20 @@ public sealed class LauncherFacade
     public List<InstalledVersion> ScanInstalled()
     {
         var list = Services.Repository.ScanInstalled(Config.GameDirectory).ToList();
-        // Play statistics live in the config, keyed by version id; isolation in the instance's own
-        // metadata.
+        // Play statistics live in the config, keyed by version id; isolation and an instance's
+        // loader in the instance's own metadata.
         foreach (var v in list)
         {
             v.PlayCount = Config.PlayCount.GetValueOrDefault(v.Id);
             v.LastPlayedUnix = Config.LastPlayed.GetValueOrDefault(v.Id);
             v.IsIsolated = Services.IsIsolated(v.Id);
+            // A Forge or NeoForge instance's id and main class name no loader: its metadata does.
+            if (FileUtil.ReadJsonNode(Path.Combine(Config.GameDirectory, "versions", v.Id, ModpackService.MetadataFileName), null) is JsonObject meta
+                && Enum.TryParse<InstallKind>(meta.Str("loaderKind"), out var kind))
+            {
+                v.Loader = kind == InstallKind.Vanilla ? "原版" : kind.ToString();
+                v.LoaderVersion = meta.Str("loaderVersion");
+            }
         }
         return list;
     }
