@@ -6,6 +6,7 @@
  * download each item in order. Every request goes through GetJsonAsync, which maps HTTP, timeout
  * and JSON failures to LauncherException, and every version object goes through ParseVersion.
  * Downloads use the injected IDownloader when one is given, and otherwise DownloadDirectAsync.
+ * The file InstallAsync would pick heads GetCompatibleFilesAsync's list.
  */
 using System.Globalization;
 using System.Net;
@@ -145,7 +146,7 @@ public sealed class ModrinthClient : IModrinthClient
     // 版本 / 安装
     // ------------------------------------------------------------------
 
-    /// <summary>拉取项目版本，按 MC 版本 + loader 过滤，返回从新到旧的 <see cref="ModFile"/>。</summary>
+    /// <summary>拉取项目版本，按 MC 版本 + loader 过滤，返回从新到旧的 <see cref="ModFile"/>（安装时选中的那个排在最前）。</summary>
     public async Task<List<ModFile>> GetCompatibleFilesAsync(
         string projectId,
         string projectType,
@@ -157,8 +158,9 @@ public sealed class ModrinthClient : IModrinthClient
         // applied here, and versions without a usable primary file are already left out.
         var versions = await FetchVersionsAsync(projectId, gameVersion, loader, ct).ConfigureAwait(false);
         // Published falls back to MinValue when the date can't be parsed, so such versions sort to
-        // the end.
-        return versions.OrderByDescending(v => v.Published).Select(v => v.File).ToList();
+        // the end. The file InstallAsync would install (PickInstallVersion) leads the list.
+        var pick = PickInstallVersion(versions);
+        return versions.OrderByDescending(v => v.File == pick).ThenByDescending(v => v.Published).Select(v => v.File).ToList();
     }
 
     /// <summary>拉取项目版本，解析兼容版本中的主文件 / 依赖。</summary>

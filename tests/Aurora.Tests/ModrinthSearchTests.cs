@@ -30,4 +30,15 @@ public class ModrinthSearchTests
         Assert.Equal((4, 1, 2), (result.TotalHits, result.Offset, result.Limit));
         Assert.Equal(new[] { "tiny-map", "aurora-lib" }, result.Hits.Select(h => h.Slug));
     }
+
+    [Fact]
+    public async Task FirstCompatibleFileIsTheOneInstalled()
+    {
+        var client = new ModrinthClient(null, StubFixture.CreateClient());
+        var files = await client.GetCompatibleFilesAsync("swift-render", "mod", "1.20.1", "fabric");
+        var installed = await client.InstallAsync("swift-render", "mod", Directory.CreateTempSubdirectory("aurora-mod-").FullName, "1.20.1", "fabric");
+
+        Assert.Equal(new[] { "swift-render-0.5.0.jar", "swift-render-0.5.1-beta.jar" }, files.Select(f => f.FileName));
+        Assert.Equal(files[0].FileName, Assert.Single(installed));
+    }
 }
