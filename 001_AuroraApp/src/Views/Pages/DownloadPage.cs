@@ -113,14 +113,12 @@ public partial class DownloadPage : UserControl, IPageLifecycle, IThemed
                 : VersionItemViewModel.LoaderBrush("原版");
             _items.Add(item);
         }
-        // The previous selection is kept if it is still listed. Otherwise the first row, or null
-        // for an empty list, is chosen. Selecting a row fires VersionList_SelectionChanged, which
-        // also refreshes the loader versions.
-        if (_selected is null || !_items.Contains(_selected))
-        {
-            _selected = _items.FirstOrDefault();
-            VersionList.SelectedItem = _selected;
-        }
+        // The previous selection is kept, by version id, if it is still listed. Otherwise the first
+        // row, or null for an empty list, is chosen. Selecting a row fires
+        // VersionList_SelectionChanged, which also refreshes the loader versions.
+        var kept = _items.FirstOrDefault(i => i.Id == _selected?.Id);
+        _selected = kept;
+        VersionList.SelectedItem = kept ?? _items.FirstOrDefault();
         UpdateSelection();
         UpdateFilterButtons();
     }
@@ -136,9 +134,11 @@ public partial class DownloadPage : UserControl, IPageLifecycle, IThemed
     {
         if (VersionList.SelectedItem is ManifestItem item)
         {
+            // A kept version's new row keeps the loader versions already listed.
+            var changed = item.Id != _selected?.Id;
             _selected = item;
             UpdateSelection();
-            _ = RefreshLoaderVersionsAsync();
+            if (changed) _ = RefreshLoaderVersionsAsync();
         }
     }
 

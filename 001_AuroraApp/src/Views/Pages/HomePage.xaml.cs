@@ -63,7 +63,15 @@ public partial class HomePage : UserControl, IPageLifecycle, IThemed, IAccountAw
         UpdateAccountHint();
     }
 
-    public void OnVersionsChanged() => Reload();
+    /// <summary>
+    /// After an install or import LastVersion names the new version, so it wins over the current
+    /// pick here.
+    /// </summary>
+    public void OnVersionsChanged()
+    {
+        _selected = null;
+        Reload();
+    }
 
     public void OnDeactivated() { }
 

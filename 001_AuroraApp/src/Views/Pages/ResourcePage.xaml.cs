@@ -54,7 +54,10 @@ public partial class ResourcePage : UserControl, IPageLifecycle
     {
         InitializeComponent();
         ResultList.ItemsSource = _cards;
-        Loaded += (_, _) => { InitFilters(); _ = SearchAsync(); };
+        // Seeded before the page loads, so the selection events this raises are skipped and the
+        // first search runs with the filters set.
+        InitFilters();
+        Loaded += (_, _) => _ = SearchAsync();
     }
 
     public void OnDeactivated() { }
