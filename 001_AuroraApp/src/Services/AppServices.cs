@@ -31,6 +31,8 @@ public sealed class AppServices
     private AppServices(AppConfig config)
     {
         Config = config;
+        // The facade only holds these services; the installer below asks it for the known Java.
+        Launcher = new LauncherFacade(this);
         var http = new HttpClient(new RedirectHandler());
         Downloader = new Downloader { Source = config.Source };
         Repository = new VersionRepository(Downloader, config.CacheDirectory);
@@ -42,7 +44,6 @@ public sealed class AppServices
         Modrinth = new ModrinthClient(Downloader, http);
         Modpacks = new ModpackService(Downloader, InstallService, config.CacheDirectory);
         Mods = new ModManager();
-        Launcher = new LauncherFacade(this);
     }
 
     /// <summary>Loads the config from its usual place unless one is given.</summary>
