@@ -75,7 +75,7 @@ public sealed class LauncherFacade
             if (FileUtil.ReadJsonNode(Path.Combine(Config.GameDirectory, "versions", v.Id, ModpackService.MetadataFileName), null) is JsonObject meta
                 && Enum.TryParse<InstallKind>(meta.Str("loaderKind"), out var kind))
             {
-                v.Loader = kind == InstallKind.Vanilla ? "原版" : kind.ToString();
+                v.Loader = LoaderName(kind);
                 v.LoaderVersion = meta.Str("loaderVersion");
             }
         }
@@ -99,10 +99,7 @@ public sealed class LauncherFacade
     public async Task<string> InstallLoaderAsync(string mcVersion, InstallKind kind, string? loaderVersion,
         IProgressReporter reporter, CancellationToken ct = default)
     {
-        // The display name only feeds status messages; any kind outside the four loaders shows the
-        // vanilla label.
-        var name = kind switch { InstallKind.Fabric => "Fabric", InstallKind.Quilt => "Quilt",
-            InstallKind.Forge => "Forge", InstallKind.NeoForge => "NeoForge", _ => "原版" };
+        var name = LoaderName(kind);
         StatusChanged?.Invoke($"正在安装 {name}（{mcVersion}）");
         var request = new VersionInstallRequest
         {
@@ -117,6 +114,13 @@ public sealed class LauncherFacade
         StatusChanged?.Invoke(name + " 安装完成");
         return id;
     }
+
+    /// <summary>
+    /// The pages' name of a loader, for status messages and instance metadata; any kind outside the
+    /// four loaders shows the vanilla label.
+    /// </summary>
+    private static string LoaderName(InstallKind kind) => kind switch { InstallKind.Fabric => "Fabric", InstallKind.Quilt => "Quilt",
+        InstallKind.Forge => "Forge", InstallKind.NeoForge => "NeoForge", _ => "原版" };
 
     public Task<List<string>> GetLoaderVersionsAsync(InstallKind kind, string mcVersion, CancellationToken ct = default) =>
         Services.InstallService.GetLoaderVersionsAsync(kind, mcVersion, ct);
