@@ -317,7 +317,9 @@ public sealed class JavaService : IJavaService
         var matched = items
             .Where(i => i.Name.Contains("windows", StringComparison.OrdinalIgnoreCase))
             .Where(i => IsX64(i.Name))
-            .Where(i => i.Name.Contains(major.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal))
+            // The major is the name's first number ("OpenJDK8U-…", "jdk1.8.0_…", "jdk-21…"), so Java 8
+            // does not match "OpenJDK18U" or "x86_64"
+            .Where(i => ParseMajor(Regex.Match(i.Name, @"\d.*").Value) == major)
             .OrderByDescending(i => i.Name, JavaVersionComparer.Instance)
             .ToList();
 
