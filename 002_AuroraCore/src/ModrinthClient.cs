@@ -406,10 +406,12 @@ public sealed class ModrinthClient : IModrinthClient
             if (string.IsNullOrWhiteSpace(dep.ProjectId))
                 continue;
             // A dependency pinned to a version ID is fetched directly, without the version and
-            // loader filters. It is not added to visited, and its own dependencies are not
-            // followed.
+            // loader filters. Its project is added to visited, so no other version of it is
+            // installed beside it, and its own dependencies are not followed.
             if (!string.IsNullOrWhiteSpace(dep.VersionId))
             {
+                if (!visited.Add(dep.ProjectId))
+                    continue;
                 var dependencyFile = await GetVersionFileAsync(dep.VersionId!, ct).ConfigureAwait(false);
                 // A missing version (404) or one with an empty file name is dropped without an
                 // error.

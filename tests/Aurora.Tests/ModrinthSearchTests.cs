@@ -41,4 +41,14 @@ public class ModrinthSearchTests
         Assert.Equal(new[] { "swift-render-0.5.0.jar", "swift-render-0.5.1-beta.jar" }, files.Select(f => f.FileName));
         Assert.Equal(files[0].FileName, Assert.Single(installed));
     }
+
+    [Fact]
+    public async Task PinnedDependencyIsTheOnlyVersionOfItsProjectInstalled()
+    {
+        // tiny-map 2.1.0 pins aurora-lib 1.1.0 and needs swift-render, which needs aurora-lib unpinned (newest: 1.2.0).
+        var installed = await new ModrinthClient(null, StubFixture.CreateClient())
+            .InstallAsync("tiny-map", "mod", Directory.CreateTempSubdirectory("aurora-mod-").FullName, "1.20.4", "fabric");
+
+        Assert.Equal(new[] { "tiny-map-2.1.0.jar", "aurora-lib-1.1.0.jar", "swift-render-0.5.3.jar" }, installed);
+    }
 }
