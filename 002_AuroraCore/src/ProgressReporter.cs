@@ -391,9 +391,9 @@ public sealed class ProgressReporter : IProgressReporter
     private void RecordSampleLocked()
     {
         var now = _clock.Elapsed.TotalSeconds;
-        // Samples under 0.15 s apart overwrite the last one, which keeps the list short during
-        // rapid Add calls.
-        if (_samples.Count > 0 && now - _samples[^1].T < 0.15)
+        // A sample under 0.15 s after the one before the last overwrites the last one, which keeps
+        // the list short during rapid Add calls while the first sample stays as the start.
+        if (_samples.Count > 1 && now - _samples[^2].T < 0.15)
         {
             _samples[^1] = (now, _overallDone);
         }

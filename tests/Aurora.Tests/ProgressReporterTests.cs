@@ -94,6 +94,16 @@ public class ProgressReporterTests
     [Fact]
     public async Task SpeedIsBytesOverTheRecentWindowAndZeroOnceStalled()
     {
+        // Small chunks under 0.15 s apart from the start still give a speed.
+        var chunks = new ProgressReporter();
+        chunks.Begin(ProgressStage.Assets, "资源");
+        for (var i = 0; i < 10; i++)
+        {
+            chunks.Add(64 * 1024);
+            await Task.Delay(40);
+        }
+        Assert.True(chunks.Current.BytesPerSecond > 0);
+
         var r = new ProgressReporter();
         r.Begin(ProgressStage.Assets, "资源");
         r.Add(MiB);
