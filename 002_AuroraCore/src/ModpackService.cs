@@ -521,9 +521,13 @@ public sealed class ModpackService : IModpackService
         // Entries are collected first so that the progress count is known before any extraction
         // starts.
         List<(ZipArchiveEntry Entry, string RelPath)> items = new();
+        // A pack wrapped in a top folder keeps its override folders beside the index, so paths
+        // are taken relative to the index's folder.
+        string root = FindEntry(archive, IndexFileName)?.FullName.Replace('\\', '/')[..^IndexFileName.Length] ?? "";
         foreach (ZipArchiveEntry entry in archive.Entries)
         {
             string full = entry.FullName.Replace('\\', '/');
+            full = full.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? full[root.Length..] : full;
             string? rel = null;
             // Both prefixes are matched case-insensitively and stripped the same way. Entries
             // under either one land at the same place relative to the instance folder.

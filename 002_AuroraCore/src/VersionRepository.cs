@@ -95,7 +95,7 @@ public sealed class VersionRepository
 
     /// <summary>
     /// Tries, in order, the in-memory manifest, the disk copy if younger than the TTL, then a
-    /// download. forceRefresh skips both fresh checks but still loads the disk copy so it can serve
+    /// download from the official address and then the mirror. forceRefresh skips both fresh checks but still loads the disk copy so it can serve
     /// as a fallback. Example with the 5-minute TTL: a disk file written 3 minutes ago is returned
     /// without a request, while one written 10 minutes ago is kept only as staleCache.
     /// </summary>
@@ -130,7 +130,18 @@ public sealed class VersionRepository
 
             try
             {
-                var json = await _downloader.GetStringAsync(OfficialManifestUrl, ct).ConfigureAwait(false);
+                string json;
+                try
+                {
+                    json = await _downloader.GetStringAsync(OfficialManifestUrl, ct).ConfigureAwait(false);
+                }
+                catch (Exception officialError) when (officialError is not OperationCanceledException || !ct.IsCancellationRequested)
+                {
+                    // 官方失败，尝试镜像；镜像也失败时由下面的 catch 回退到本地缓存。
+                    LogMessage("从官方获取版本清单失败，尝试镜像：" + officialError.Message);
+                    json = await _downloader.GetStringAsync(MirrorManifestUrl, ct).ConfigureAwait(false);
+                }
+
                 var parsed = ParseManifest(json);
                 // Thrown here so it falls into the catch below, letting a stale copy win over an
                 // empty list.
@@ -1178,7 +1189,9 @@ public sealed class VersionRepository
             artifact = artifact[..typeSplit];
         }
 
-        return parts[0] + ":" + artifact;
+        // The classifier stays in the key, so natives-windows and natives-linux of one artifact
+        // are two libraries.
+        return parts.Length > 3 ? parts[0] + ":" + artifact + ":" + parts[3] : parts[0] + ":" + artifact;
     }
 
     /// <summary>

@@ -50,8 +50,10 @@ public sealed class ModpackInstallTests : IDisposable
         return Path.Combine(GameDir, "versions", id);
     }
 
-    [Fact]
-    public async Task Mrpack_installs_loader_files_and_overrides_into_an_instance()
+    [Theory]
+    [InlineData("")]
+    [InlineData("Test Pack/")]   // a pack zipped with a wrapping top folder
+    public async Task Mrpack_installs_loader_files_and_overrides_into_an_instance(string top)
     {
         var (repository, packs) = Create();
         var url = "https://libraries.minecraft.net/com/mojang/logging/1.1.1/logging-1.1.1.jar";
@@ -75,8 +77,8 @@ public sealed class ModpackInstallTests : IDisposable
                     ["env"] = new JsonObject { ["client"] = "unsupported" },
                 }),
         };
-        var pack = WriteZip("test.mrpack", ("modrinth.index.json", Encoding.UTF8.GetBytes(index.ToJsonString())),
-            ("overrides/config/a.txt", "a"u8.ToArray()));
+        var pack = WriteZip("test.mrpack", (top + "modrinth.index.json", Encoding.UTF8.GetBytes(index.ToJsonString())),
+            (top + "overrides/config/a.txt", "a"u8.ToArray()));
 
         var id = await packs.InstallMrpackAsync(pack, new ModpackInstallOptions { GameDirectory = GameDir });
 

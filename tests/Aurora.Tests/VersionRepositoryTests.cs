@@ -149,7 +149,8 @@ public sealed class VersionRepositoryTests : IDisposable
         var game = Path.Combine(_root, "game");
         WriteVersion(game, "1.20.1", """
             {"id":"1.20.1","type":"release","mainClass":"net.minecraft.client.main.Main","javaVersion":{"majorVersion":17},
-             "libraries":[{"name":"org.ow2.asm:asm:9.3"},{"name":"com.mojang:brigadier:1.1.8"}],
+             "libraries":[{"name":"org.ow2.asm:asm:9.3"},{"name":"com.mojang:brigadier:1.1.8"},
+                          {"name":"org.lwjgl:lwjgl:3.3.1:natives-windows"},{"name":"org.lwjgl:lwjgl:3.3.1:natives-linux"}],
              "arguments":{"game":["--username","${auth_player_name}"],"jvm":["-cp","${classpath}"]}}
             """);
         File.WriteAllText(Path.Combine(game, "versions", "1.20.1", "1.20.1.jar"), "jar");
@@ -167,7 +168,8 @@ public sealed class VersionRepositoryTests : IDisposable
 
         Assert.Equal(("Pack", "Pack", "fabric"), (merged["id"]!.GetValue<string>(), merged["_id"]!.GetValue<string>(), merged["_loader"]!.GetValue<string>()));
         Assert.Equal("net.fabricmc.loader.impl.launch.knot.KnotClient", merged["mainClass"]!.GetValue<string>());
-        Assert.Equal(new[] { "org.ow2.asm:asm:9.6", "com.mojang:brigadier:1.1.8", "net.fabricmc:fabric-loader:0.15.11" },
+        Assert.Equal(new[] { "org.ow2.asm:asm:9.6", "com.mojang:brigadier:1.1.8", "org.lwjgl:lwjgl:3.3.1:natives-windows",
+                "org.lwjgl:lwjgl:3.3.1:natives-linux", "net.fabricmc:fabric-loader:0.15.11" },
             merged["libraries"]!.AsArray().Select(l => l!["name"]!.GetValue<string>()));
         Assert.Equal(new[] { "--username", "${auth_player_name}", "--quickPlayPath", "x" }, VersionRepository.CollectArguments(merged, "game", null));
         Assert.Equal(new[] { "-cp", "${classpath}", "-DFabricMcEmu= net.minecraft.client.main.Main " }, VersionRepository.CollectArguments(merged, "jvm", null));
