@@ -59,8 +59,9 @@ public static class ThemeService
         CurrentTheme = config.Theme;
         ApplyThemeDictionary(config.Theme);
         // The accent is re-applied on a theme change because the soft accent colour differs
-        // between light and dark.
-        ApplyAccent(config.Accent);
+        // between light and dark. CurrentAccent is the one Apply or SetAccent checked, so an
+        // unknown accent left in the config gives blue here too.
+        ApplyAccent(CurrentAccent);
         ThemeChanged?.Invoke(config.Theme);
     }
 
