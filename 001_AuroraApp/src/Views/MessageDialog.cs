@@ -1,7 +1,7 @@
 /*
  * Builds a fixed-width dialog that shows a message beside a colored icon badge and has a single
  * confirming button. The message kind picks both the icon geometry and a theme brush key. The
- * brush is looked up once and shared by the badge background and the icon stroke. Closing through
+ * brush is looked up once; the icon stroke uses it and the badge background a faded copy. Closing through
  * the button sets DialogResult to true.
  */
 using System.Windows;
@@ -30,13 +30,17 @@ public sealed class MessageDialog : DialogWindow
         // If the lookup does not yield a Brush, color is null, and the badge and icon are drawn
         // without fill or stroke.
         var color = TryResource(brushKey) as Brush;
+        // The badge is a faded copy of the brush, so the low opacity does not also fade the icon
+        // drawn inside it.
+        var faded = color?.Clone();
+        if (faded != null) faded.Opacity = 0.14;
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         var badge = new Border
         {
             Width = 34, Height = 34, CornerRadius = new CornerRadius(9),
-            Background = color, Opacity = 0.14, VerticalAlignment = VerticalAlignment.Top
+            Background = faded, VerticalAlignment = VerticalAlignment.Top
         };
         var icon = new Path
         {

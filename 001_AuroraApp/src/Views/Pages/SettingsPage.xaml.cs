@@ -3,7 +3,7 @@
  * config object, calling Save at once. LoadValues copies config into the controls on Loaded, on
  * activation and when versions change, and sets _initializing so change events raised by that
  * copying are not written back. Java detection runs in the background and guards the Java list
- * with its own flag, _detectingJava. Handlers update config, call Save and sometimes show a toast;
+ * with its own counter, _detectingJava. Handlers update config, call Save and sometimes show a toast;
  * the download source is also pushed to the downloader, and theme or accent changes go through
  * ThemeService and then rebuild the swatch row.
  */
@@ -32,10 +32,11 @@ public partial class SettingsPage : UserControl, IPageLifecycle
     /// </summary>
     private bool _initializing;
     /// <summary>
-    /// True while DetectJavaAsync swaps the Java list's items, so the selection changes this causes
-    /// are not saved as a new Java choice.
+    /// Above zero while a DetectJavaAsync swaps the Java list's items, so the selection changes this
+    /// causes are not saved as a new Java choice; a count, so an earlier run that ends first does not
+    /// clear the guard of one still running.
     /// </summary>
-    private bool _detectingJava;
+    private int _detectingJava;
 
     public SettingsPage()
     {
@@ -195,7 +196,7 @@ public partial class SettingsPage : UserControl, IPageLifecycle
     /// <summary>检测本机 Java 并填充下拉框。</summary>
     private async Task DetectJavaAsync()
     {
-        _detectingJava = true;
+        _detectingJava++;
         // A one-item placeholder list stays in place while detection runs.
         JavaBox.ItemsSource = new[] { "正在检测本机 Java…" };
         JavaBox.SelectedIndex = 0;
@@ -230,7 +231,7 @@ public partial class SettingsPage : UserControl, IPageLifecycle
         }
         finally
         {
-            _detectingJava = false;
+            _detectingJava--;
         }
     }
 
@@ -238,7 +239,7 @@ public partial class SettingsPage : UserControl, IPageLifecycle
 
     private void Java_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (_initializing || _detectingJava) return;
+        if (_initializing || _detectingJava > 0) return;
         if (JavaBox.SelectedIndex < 0) return;
         // Example: SelectedIndex 2 pins _javaRuntimes[1]; index 0, or an index past the detected
         // list, saves an empty path, which means automatic.
@@ -362,13 +363,19 @@ public partial class SettingsPage : UserControl, IPageLifecycle
 
     private static ControlTemplate BuildSwatchTemplate(Color color)
     {
-        // The template's only visual is a Border filled with the preset colour, inset 3 pixels
-        // inside the 30-pixel button, so the default button look is replaced.
+        // The template is a Border filled with the preset colour, inset 3 pixels inside a ring
+        // that takes the button's BorderBrush and BorderThickness, so the default button look is
+        // replaced and the selected preset shows its ring.
         var face = new FrameworkElementFactory(typeof(Border));
         face.SetValue(Border.CornerRadiusProperty, new CornerRadius(15));
         face.SetValue(Border.BackgroundProperty, new SolidColorBrush(color));
         face.SetValue(MarginProperty, new Thickness(3));
-        var template = new ControlTemplate(typeof(Button)) { VisualTree = face };
+        var ring = new FrameworkElementFactory(typeof(Border));
+        ring.SetValue(Border.CornerRadiusProperty, new CornerRadius(15));
+        ring.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
+        ring.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
+        ring.AppendChild(face);
+        var template = new ControlTemplate(typeof(Button)) { VisualTree = ring };
         return template;
     }
 
