@@ -137,7 +137,8 @@ public static class E2ETest
                 // the game initialised.
                 session.OutputLine += line =>
                 {
-                    output.AppendLine(line);
+                    // Lines arrive on the process's reader thread while the tail below may be read.
+                    lock (output) output.AppendLine(line);
                     if (markers.Any(m => line.Contains(m, StringComparison.OrdinalIgnoreCase))) success = true;
                 };
                 var deadline = DateTime.UtcNow.AddSeconds(90);
@@ -151,7 +152,9 @@ public static class E2ETest
                 }
                 Log(success ? "游戏进程已输出初始化日志：启动成功" : "未检测到初始化日志");
                 Log("日志尾部：");
-                foreach (var line in output.ToString().Split('\n').TakeLast(12))
+                string text;
+                lock (output) text = output.ToString();
+                foreach (var line in text.Split('\n').TakeLast(12))
                     Log("  | " + line.TrimEnd());
                 // Kills the whole process tree; errors are swallowed because the process may
                 // already have exited between the check and the kill.

@@ -205,11 +205,14 @@ public partial class DownloadPage : UserControl, IPageLifecycle, IThemed
         }
         LoaderVersionBox.ItemsSource = new[] { "正在获取版本…" };
         LoaderVersionBox.SelectedIndex = 0;
+        var id = _selected.Id;
         try
         {
             // The request runs on the thread pool with the id of _selected. The result is applied
-            // back on the UI dispatcher, and an empty list shows a single notice instead.
-            var versions = await Task.Run(() => PageContext.Launcher.GetLoaderVersionsAsync(kind, _selected.Id));
+            // back on the UI dispatcher, and an empty list shows a single notice instead. A result
+            // for a version or loader no longer selected is dropped; the newer fetch fills the box.
+            var versions = await Task.Run(() => PageContext.Launcher.GetLoaderVersionsAsync(kind, id));
+            if (kind != SelectedKind || id != _selected?.Id) return;
             await Dispatcher.InvokeAsync(() =>
             {
                 LoaderVersionBox.ItemsSource = versions;
@@ -219,6 +222,7 @@ public partial class DownloadPage : UserControl, IPageLifecycle, IThemed
         }
         catch (Exception ex)
         {
+            if (kind != SelectedKind || id != _selected?.Id) return;
             // Errors end up as a single message item in the box rather than as a toast.
             LoaderVersionBox.ItemsSource = new[] { "获取失败：" + ErrorText.Describe(ex) };
             LoaderVersionBox.SelectedIndex = 0;

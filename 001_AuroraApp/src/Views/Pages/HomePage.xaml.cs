@@ -185,7 +185,13 @@ public partial class HomePage : UserControl, IPageLifecycle, IThemed, IAccountAw
                     DetailJava.Text = picked is null ? $"需要 Java {major}（未安装，启动时自动下载）" : $"Java {picked.Major} · {picked.Vendor}（需要 {major}）";
                 });
             }
-            catch { await Dispatcher.InvokeAsync(() => DetailJava.Text = "无法读取版本信息"); }
+            catch
+            {
+                await Dispatcher.InvokeAsync(() =>
+                {
+                    if (_selected?.Id == versionId) DetailJava.Text = "无法读取版本信息";
+                });
+            }
         });
     }
 
