@@ -95,9 +95,10 @@ public sealed class VersionRepository
 
     /// <summary>
     /// Tries, in order, the in-memory manifest, the disk copy if younger than the TTL, then a
-    /// download from the official address and then the mirror. forceRefresh skips both fresh checks but still loads the disk copy so it can serve
-    /// as a fallback. Example with the 5-minute TTL: a disk file written 3 minutes ago is returned
-    /// without a request, while one written 10 minutes ago is kept only as staleCache.
+    /// download from the official address and then the mirror. forceRefresh skips both fresh
+    /// checks but still loads the disk copy so it can serve as a fallback. Example with the
+    /// 5-minute TTL: a disk file written 3 minutes ago is returned without a request, while one
+    /// written 10 minutes ago is kept only as staleCache.
     /// </summary>
     public async Task<VersionManifest> GetManifestAsync(bool forceRefresh = false, CancellationToken ct = default)
     {
