@@ -107,7 +107,7 @@ public class ProgressReporterTests
         var r = new ProgressReporter();
         r.Begin(ProgressStage.Assets, "资源");
         r.Add(MiB);
-        await Task.Delay(300);
+        await Task.Delay(320);   // Begin's sample at 0 bytes stays, and a 300 ms delay can end a little early
         r.Add(MiB);
         Assert.InRange(r.Current.BytesPerSecond, MiB / 3.0, 2 * MiB / 0.3);   // at most 2 MiB over at least 0.3 s
 
