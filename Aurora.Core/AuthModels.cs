@@ -2,7 +2,6 @@
  * Holds immutable sign-in records: a login server's metadata with a derived API address, and a
  * device code whose expiry is computed from its creation time.
  */
-using System.Text.Json.Serialization;
 
 namespace Aurora.Core;
 

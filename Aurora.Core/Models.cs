@@ -6,7 +6,6 @@
  * OutputLine once per output line and EmitExited once at the end, and code outside that assembly
  * can only read its running state and subscribe to its events.
  */
-using System.Text.Json.Nodes;
 
 namespace Aurora.Core;
 

@@ -8,18 +8,12 @@
  * aurora-instance.json, which later marks the folder as an instance. If anything fails, the new
  * instance folder is deleted.
  */
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace Aurora.Core;
 

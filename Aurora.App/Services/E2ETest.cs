@@ -8,7 +8,6 @@
  */
 using System.IO;
 using System.Text;
-using System.Text.Json.Nodes;
 using Aurora.Core;
 
 namespace Aurora.App.Services;

@@ -8,9 +8,7 @@
  * target directory from the version-isolation setting.
  */
 using System.IO;
-using System.Net.Http;
 using System.Reflection;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Aurora.Core;

@@ -6,7 +6,6 @@
  * localized title only when that title contains CJK ideographs.
  */
 using System.IO;
-using System.Reflection;
 using System.Text.Json;
 
 namespace Aurora.App.Services;

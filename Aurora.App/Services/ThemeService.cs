@@ -8,8 +8,6 @@
  */
 using System.Windows;
 using System.Windows.Media;
-using Aurora.App.Views;
-using Aurora.App.Views.Controls;
 
 namespace Aurora.App.Services;
 

@@ -6,7 +6,6 @@
  * plus the current stage's bytes, divided by a running total that only grows.
  */
 using System.Windows;
-using System.Windows.Threading;
 using Aurora.Core;
 
 namespace Aurora.App.Services;

@@ -5,7 +5,6 @@
  * line is filled when the window is built, from App.Services.Version and the running runtime's
  * Environment.Version.
  */
-using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

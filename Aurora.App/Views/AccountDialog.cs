@@ -7,10 +7,6 @@
  * the constructor, so the async handlers can read and update them later. A single
  * CancellationTokenSource ties the Microsoft login to the Escape key.
  */
-using System;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Aurora.App.Services;
 
 namespace Aurora.App.Views;
 

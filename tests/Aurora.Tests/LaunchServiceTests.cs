@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.IO.Compression;
-using System.Text.Json.Nodes;
 using Aurora.Core;
 
 namespace Aurora.Tests;

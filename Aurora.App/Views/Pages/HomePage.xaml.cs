@@ -7,14 +7,10 @@
  * comes back through the dispatcher to clear the running state and rescan. _selected and _session
  * are the state every handler reads.
  */
-using System;
 using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Aurora.App.Services;
-using Aurora.App.ViewModels;
 using Aurora.Core;
 
 namespace Aurora.App.Views.Pages;

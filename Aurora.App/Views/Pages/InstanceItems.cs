@@ -3,12 +3,7 @@
  * subtitle from the loader, while ModItem wraps a mod entry and derives an on/off badge from
  * Enabled. Data is set once through init.
  */
-using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
-using Aurora.App.Services;
-using Aurora.App.ViewModels;
-using Aurora.App.Views.Controls;
 using Aurora.Core;
 
 namespace Aurora.App.Views.Pages;

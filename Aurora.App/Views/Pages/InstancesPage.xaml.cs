@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Aurora.App.Services;
 using Aurora.App.Views.Controls;
-using Aurora.Core;
 using Microsoft.Win32;
 
 namespace Aurora.App.Views.Pages;

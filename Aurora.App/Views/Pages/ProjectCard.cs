@@ -3,12 +3,8 @@
  * properties, and the computed properties turn it into the text the UI shows. Only Icon raises
  * change notification, so it can be filled in after the card appears.
  */
-using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using Aurora.App.Services;
-using Aurora.App.Views.Controls;
-using Aurora.Core;
 
 namespace Aurora.App.Views.Pages;
 

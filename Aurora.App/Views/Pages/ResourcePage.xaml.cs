@@ -7,11 +7,7 @@
  * versions on load, activation and version changes, and one busy flag keeps searches from
  * overlapping.
  */
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Net.Http;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

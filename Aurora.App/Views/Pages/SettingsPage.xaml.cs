@@ -12,9 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Aurora.App.Services;
 using Aurora.App.Views.Controls;
-using Microsoft.Win32;
-using WpfSize = System.Windows.Size;
-using System.Threading.Tasks;
 using Aurora.Core;
 
 namespace Aurora.App.Views.Pages;
