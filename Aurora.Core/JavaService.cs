@@ -601,7 +601,7 @@ public sealed class JavaService : IJavaService
             @"SOFTWARE\WOW6432Node\JavaSoft\Java Runtime Environment",
         };
 
-        var seenSubKeys = new List<string>();
+        var homes = new List<string>();
         foreach (var root in roots)
         {
             try
@@ -615,7 +615,7 @@ public sealed class JavaService : IJavaService
                     using var subKey = key.OpenSubKey(sub);
                     var home = subKey?.GetValue("JavaHome") as string;
                     if (!string.IsNullOrWhiteSpace(home))
-                        seenSubKeys.Add(home.Trim().TrimEnd('\\'));
+                        homes.Add(home.Trim().TrimEnd('\\'));
                 }
             }
             catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
@@ -623,7 +623,7 @@ public sealed class JavaService : IJavaService
             }
         }
 
-        foreach (var s in seenSubKeys)
+        foreach (var s in homes)
             yield return s;
     }
 
@@ -730,8 +730,8 @@ public sealed class JavaService : IJavaService
         if (!Directory.Exists(home))
             home = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(exePath)!, ".."));
 
-        var vendor = properties.TryGetValue("java.vendor", out var vv) ? vv : "";
-        var runtimeName = properties.TryGetValue("java.runtime.name", out var rn) ? rn : "";
+        var vendor = properties.TryGetValue("java.vendor", out var vendorValue) ? vendorValue : "";
+        var runtimeName = properties.TryGetValue("java.runtime.name", out var runtimeNameValue) ? runtimeNameValue : "";
 
         var isJre = !File.Exists(Path.Combine(home, "bin", "javac.exe"));
 
@@ -757,7 +757,7 @@ public sealed class JavaService : IJavaService
             return 0;
 
         // Handles "1.8.0_401", "17.0.2", "21-ea"
-        var match = System.Text.RegularExpressions.Regex.Match(version, @"^\s*(\d+)(?:\.(\d+))?");
+        var match = Regex.Match(version, @"^\s*(\d+)(?:\.(\d+))?");
         if (!match.Success)
             return 0;
 

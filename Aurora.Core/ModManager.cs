@@ -259,11 +259,11 @@ public sealed class ModManager
 
         // The name is read with the id as its fallback value. If both are blank, null is returned
         // so the next format is tried.
-        var name2 = root.Str("name", root.Str("id", ""));
-        if (string.IsNullOrWhiteSpace(name2))
+        var modName = root.Str("name", root.Str("id", ""));
+        if (string.IsNullOrWhiteSpace(modName))
             return null;
         return new Metadata(
-            Clean(name2),
+            Clean(modName),
             Clean(root.Str("version", "")),
             CleanAuthors(authors),
             CleanDescription(root.Str("description", "")));
@@ -370,12 +370,12 @@ public sealed class ModManager
         }
 
         // displayName is preferred over modId.
-        var name2 = !string.IsNullOrWhiteSpace(displayName) ? displayName : modId;
-        if (string.IsNullOrWhiteSpace(name2))
+        var modName = !string.IsNullOrWhiteSpace(displayName) ? displayName : modId;
+        if (string.IsNullOrWhiteSpace(modName))
             return null;
         // Authors here is one free-text string, so it is wrapped in an array to share the cleaning
         // step.
-        return new Metadata(Clean(name2), Clean(version), CleanAuthors(new[] { authors ?? "" }), CleanDescription(description));
+        return new Metadata(Clean(modName), Clean(version), CleanAuthors(new[] { authors ?? "" }), CleanDescription(description));
     }
 
     private static Metadata? TryMcmodInfo(ZipArchive archive)
@@ -394,9 +394,9 @@ public sealed class ModManager
             return null;
 
         var authors = new List<string>();
-        if (info["authorList"] is JsonArray list2)
+        if (info["authorList"] is JsonArray authorList)
         {
-            foreach (var node in list2)
+            foreach (var node in authorList)
             {
                 if (node is null) continue;
                 // 非字符串的作者项跳过，不让整个模组列表读取失败（与 fabric.mod.json 一致）

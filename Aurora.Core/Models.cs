@@ -3,7 +3,7 @@
  * detected Java runtimes, the assembled launch command and a running game. Most types are plain
  * mutable holders with defaults, so a new instance never has null strings or lists unless a
  * property is marked nullable. GameSession alone has behaviour: the assembly that owns it raises
- * OutputLine once per output line and EmitExited once at the end, and code outside that assembly
+ * OutputLine once per output line and Exited once at the end, and code outside that assembly
  * can only read its running state and subscribe to its events.
  */
 

@@ -3,7 +3,7 @@
  * and exports an instance back into an index-based pack. Archives with a modrinth.index.json go
  * through the index path: parse the index, install the game and loader, download the listed files
  * with hash checks, extract override folders, then make sure an instance version json exists.
- * Other zips go through the generic path, which reads manifest.json or MMC-pack.json to find the
+ * Other zips go through the generic path, which reads manifest.json or mmc-pack.json to find the
  * game and loader versions and then extracts the whole archive. Both paths end by writing
  * aurora-instance.json, which later marks the folder as an instance. If anything fails, the new
  * instance folder is deleted.
@@ -569,9 +569,9 @@ public sealed class ModpackService : IModpackService
     {
         // 尝试读取 CurseForge / MultiMC 等清单，用于推断 MC 版本与加载器。
         JsonNode? manifest = ReadJsonEntry(archive, "manifest.json");
-        // Both manifests are read, but manifest.json takes precedence. MMC-pack.json is consulted
+        // Both manifests are read, but manifest.json takes precedence. mmc-pack.json is consulted
         // only when manifest.json is missing or not valid JSON.
-        JsonNode? mmcPack = ReadJsonEntry(archive, "MMC-pack.json");
+        JsonNode? mmcPack = ReadJsonEntry(archive, "mmc-pack.json");
 
         // These defaults (no game version, vanilla, no loader version) remain when neither
         // manifest yields anything. The install then only extracts files.
@@ -655,8 +655,8 @@ public sealed class ModpackService : IModpackService
         // Otherwise the archive file name without its extension is used.
         string desiredName = !string.IsNullOrWhiteSpace(options.InstanceName)
             ? options.InstanceName!
-            : (manifest is not null ? manifest.Str("name", "") : null) is { Length: > 0 } dn
-                ? dn : Path.GetFileNameWithoutExtension(archivePath);
+            : (manifest is not null ? manifest.Str("name", "") : null) is { Length: > 0 } manifestName
+                ? manifestName : Path.GetFileNameWithoutExtension(archivePath);
 
         (string instanceId, string instanceDir) = CreateInstanceDirectory(gameDir, desiredName);
 
@@ -727,7 +727,7 @@ public sealed class ModpackService : IModpackService
             ct.ThrowIfCancellationRequested();
             string rel = entry.FullName.Replace('\\', '/');
             // Only root-level manifest.json and modlist.html are skipped. The same names in
-            // subfolders, and MMC-pack.json, are extracted like any other file.
+            // subfolders, and mmc-pack.json, are extracted like any other file.
             if (rel.Equals("manifest.json", StringComparison.OrdinalIgnoreCase) || rel.Equals("modlist.html", StringComparison.OrdinalIgnoreCase))
             {
                 continue;
@@ -906,7 +906,7 @@ public sealed class ModpackService : IModpackService
 
     /// <summary>安装 Minecraft 本体（含可选加载器）。</summary>
     /// <returns>实际安装完成的版本-id（原版为 <paramref name="mcVersion"/> 本身）。</returns>
-    private async Task<string> InstallGameAsync(string gameDir, string versionId, string mcVersion, InstallKind kind,
+    private async Task<string> InstallGameAsync(string gameDir, string instanceId, string mcVersion, InstallKind kind,
         string? loaderVersion, IProgressReporter? reporter, CancellationToken ct)
     {
         // Both install paths check the version before calling here. This guard covers any other
@@ -934,7 +934,7 @@ public sealed class ModpackService : IModpackService
             VersionId = mcVersion,
             Kind = kind,
             LoaderVersion = loaderVersion,
-            DisplayName = versionId,
+            DisplayName = instanceId,
         };
 
         // Whatever id the installer reports is returned. EnsureVersionJson later tries that id

@@ -174,21 +174,21 @@ public sealed class ModrinthClient : IModrinthClient
 
         // Collects the optional query parameters. Each filter is a JSON array of one string. For
         // example, " 1.20.1 " becomes game_versions=%5B%221.20.1%22%5D.
-        var sb = new List<string>();
+        var queryParts = new List<string>();
         if (!string.IsNullOrWhiteSpace(gameVersion))
         {
             var json = JsonSerializer.Serialize(new[] { gameVersion!.Trim() });
-            sb.Add("game_versions=" + Uri.EscapeDataString(json));
+            queryParts.Add("game_versions=" + Uri.EscapeDataString(json));
         }
         if (!string.IsNullOrWhiteSpace(loader))
         {
             var json = JsonSerializer.Serialize(new[] { loader!.Trim().ToLowerInvariant() });
-            sb.Add("loaders=" + Uri.EscapeDataString(json));
+            queryParts.Add("loaders=" + Uri.EscapeDataString(json));
         }
 
         var url = ApiBase + "/project/" + Uri.EscapeDataString(projectId.Trim()) + "/version";
-        if (sb.Count > 0)
-            url += "?" + string.Join("&", sb);
+        if (queryParts.Count > 0)
+            url += "?" + string.Join("&", queryParts);
 
         // A null body (an empty response) and a body that is not a JSON array both end up in the
         // same format error.
@@ -209,7 +209,7 @@ public sealed class ModrinthClient : IModrinthClient
     }
 
     /// <summary>解析单个 <c>version</c> 对象。</summary>
-    private ModrinthClient.VersionEntry? ParseVersion(JsonNode version)
+    private VersionEntry? ParseVersion(JsonNode version)
     {
         // A version with no files gives null, and callers drop it.
         if (version["files"] is not JsonArray jsonFiles || jsonFiles.Count == 0)
@@ -432,7 +432,7 @@ public sealed class ModrinthClient : IModrinthClient
         return node is null ? null : ParseVersion(node)?.File;
     }
 
-    /// <summary>与 <see cref="ModrinthClient.FetchVersionsAsync"/> 返回的版本条目。</summary>
+    /// <summary>由 <see cref="FetchVersionsAsync"/> 返回的版本条目。</summary>
     private sealed record VersionEntry(ModFile File, string VersionType, DateTimeOffset Published);
     /// <summary>
     /// Pairs a chosen file with the folder, relative to the install target, that it goes into.
@@ -645,8 +645,7 @@ public sealed class ModrinthClient : IModrinthClient
     /// </summary>
     private static JsonArray MakeFacet(string value)
     {
-        JsonNode node = JsonValue.Create(value)!;
-        return new JsonArray(node);
+        return new JsonArray(JsonValue.Create(value));
     }
 
     private static string MapProjectType(string? projectType)

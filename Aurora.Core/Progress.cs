@@ -1,6 +1,5 @@
 /*
- * Lists the stages of long install and launch jobs, and defines an immutable progress snapshot
- * whose fraction is clamped.
+ * Defines an immutable progress snapshot whose fraction is clamped.
  */
 namespace Aurora.Core;
 

@@ -39,7 +39,7 @@ public sealed class VersionRepository
     /// or follows a non-digit, so '1.20.4' gives 20 and 4, while the '1' inside '21.1' is not
     /// taken.
     /// </summary>
-    private static readonly Regex JavaVersionRegex = new(@"(?:^|[^\d])1\.(\d+)(?:\.(\d+))?", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex LegacyGameVersionRegex = new(@"(?:^|[^\d])1\.(\d+)(?:\.(\d+))?", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     /// <summary>
     /// Bounds the regexes built at call time, including OS-version patterns that come straight from
     /// version JSON.
@@ -164,15 +164,14 @@ public sealed class VersionRepository
             }
             catch (Exception ex)
             {
-                var fallback = staleCache;
-                if (fallback != null)
+                if (staleCache != null)
                 {
                     LogMessage("获取版本清单失败，回退本地缓存（可能已过期）：" + ex.Message);
-                    _manifest = fallback;
+                    _manifest = staleCache;
                     // The fallback is stamped as fresh, so for the next TTL period callers get it
                     // without a new download attempt.
                     _manifestFetchedAt = now;
-                    return fallback;
+                    return staleCache;
                 }
 
                 throw new LauncherException("获取 Minecraft 版本清单失败，且本地没有可用缓存。请检查网络连接或切换下载源后重试。", ex);
@@ -836,8 +835,7 @@ public sealed class VersionRepository
     /// </summary>
     public static string MavenPath(string name)
     {
-        var (group, artifact, version, classifier, type) = ParseMaven(name);
-        return BuildMavenPath((group, artifact, version, classifier, type), null);
+        return BuildMavenPath(ParseMaven(name), null);
     }
 
     /// <summary>
@@ -1358,7 +1356,7 @@ public sealed class VersionRepository
     }
 
     /// <summary>
-    /// Empty input, or input matching neither form, gives 8. Traces: '1.12.2' gives 8, '1.17.1' 16,
+    /// Empty input, or input matching neither form, gives 8. Examples: '1.12.2' gives 8, '1.17.1' 16,
     /// '1.18.2' 17, '1.20.4' 17 and '1.20.5' 21. A number-first form like '26.1' has no '1.x' match
     /// and reaches the second rule, which gives 21 since 26 &gt;= 26, while '25.1' gives 8.
     /// </summary>
@@ -1370,7 +1368,7 @@ public sealed class VersionRepository
         }
 
         // 旧式 1.x 正式版号，例如 1.12.2。这里必须优先于新式 Major.Minor 规则。
-        var match = JavaVersionRegex.Match(version);
+        var match = LegacyGameVersionRegex.Match(version);
         if (!match.Success)
         {
             var modern = Regex.Match(version, @"^(\d+)\.\d+", RegexOptions.CultureInvariant);
@@ -1473,8 +1471,7 @@ public sealed class VersionRepository
     /// </summary>
     private static string MavenPath(string name, string? classifierOverride)
     {
-        var (group, artifact, version, classifier, type) = ParseMaven(name);
-        return BuildMavenPath((group, artifact, version, classifier, type), classifierOverride);
+        return BuildMavenPath(ParseMaven(name), classifierOverride);
     }
 
     /// <summary>
