@@ -149,8 +149,8 @@ public partial class MainWindow : Window
     public void RefreshAccount()
     {
         var account = App.Services.Config.CurrentAccount;
-        AccountName.Text = account?.Name ?? "未登录";
-        AccountKind.Text = account is null ? "点击添加账户" : account.KindText;
+        AccountNameText.Text = account?.Name ?? "未登录";
+        AccountKindText.Text = account is null ? "点击添加账户" : account.KindText;
         foreach (var page in _pages.Values.OfType<IAccountAware>()) page.OnAccountChanged();
     }
 

@@ -105,7 +105,7 @@ public sealed class LauncherFacade
             VersionId = mcVersion,
             Kind = kind,
             LoaderVersion = string.IsNullOrWhiteSpace(loaderVersion) ? null : loaderVersion,
-            Source = Config.DownloadSource switch { "official" => DownloadSource.Official, "mirror" => DownloadSource.Mirror, _ => DownloadSource.Auto },
+            Source = Config.Source,
             JavaPath = string.IsNullOrEmpty(Config.JavaPath) ? null : Config.JavaPath
         };
         var id = await Services.InstallService.InstallWithLoaderAsync(request, reporter, ct);
@@ -162,10 +162,10 @@ public sealed class LauncherFacade
         var account = Services.CurrentAccount ?? throw new LauncherException("没有可用账户，请先在账户管理中添加。");
         var required = await Services.LaunchService.GetRequiredJavaMajorAsync(Config.GameDirectory, versionId, ct);
         var loaderName = DetectLoader(versionId);
-        var maxHigher = MaxJavaMajorFor(loaderName, required);
+        var maxJavaMajor = MaxJavaMajorFor(loaderName, required);
         reporter.Begin(ProgressStage.Java, $"检查 Java {required}", 0);
         var installed = DetectJava();
-        var runtime = Services.Java.Pick(installed, required, Config.JavaPath, maxHigher);
+        var runtime = Services.Java.Pick(installed, required, Config.JavaPath, maxJavaMajor);
         // The major-version check runs even when Pick returns a runtime, so one below the
         // requirement still leads to a download.
         if (runtime == null || runtime.Major < required)
@@ -174,7 +174,7 @@ public sealed class LauncherFacade
                 throw new LauncherException($"该版本需要 Java {required}，本机未找到匹配的运行时。请在设置中指定 Java 路径，或开启自动下载。");
             // Downloads the required major: the cap is never below it, so a Fabric version needing
             // Java 17 gives min(17, 21) = 17.
-            runtime = await EnsureJavaAsync(Math.Min(required, maxHigher ?? required), reporter, ct);
+            runtime = await EnsureJavaAsync(Math.Min(required, maxJavaMajor ?? required), reporter, ct);
         }
         reporter.Begin(ProgressStage.Launching, "拼装启动参数", 0);
         var options = new LaunchOptions
@@ -286,8 +286,7 @@ public sealed class LauncherFacade
 
     public List<ModEntry> ScanMods(string versionId)
     {
-        var dir = Services.ModsDirectory(versionId, Config.IsolateVersions);
-        return Services.Mods.Scan(dir);
+        return Services.Mods.Scan(Services.ModsDirectory(versionId, Config.IsolateVersions));
     }
 
     public string ModsDirectory(string versionId) => Services.ModsDirectory(versionId, Config.IsolateVersions);

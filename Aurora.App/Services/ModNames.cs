@@ -17,7 +17,7 @@ public static class ModNames
     /// </summary>
     private static Dictionary<string, string>? _dictionary;
 
-    public static IReadOnlyDictionary<string, string> Dictionary => _dictionary ?? (_dictionary = Load());
+    public static IReadOnlyDictionary<string, string> Dictionary => _dictionary ??= Load();
 
     /// <summary>
     /// Tries the slug first, then the project id. Each is trimmed and lowercased the same way Parse
@@ -49,14 +49,14 @@ public static class ModNames
         var zh = Lookup(slug, projectId);
         if (string.IsNullOrWhiteSpace(zh) && !string.IsNullOrWhiteSpace(localizedTitle))
         {
-            var fromRegistry = localizedTitle!.Trim();
+            var supplied = localizedTitle!.Trim();
             // The supplied title is accepted only if it holds at least one character in
             // U+4E00–U+9FFF and is not just the English title again, so an untranslated copy is
             // not shown twice.
-            if (fromRegistry.Any(c => c >= 0x4E00 && c <= 0x9FFF) &&
-                !string.Equals(fromRegistry, en, StringComparison.OrdinalIgnoreCase))
+            if (supplied.Any(c => c >= 0x4E00 && c <= 0x9FFF) &&
+                !string.Equals(supplied, en, StringComparison.OrdinalIgnoreCase))
             {
-                zh = fromRegistry;
+                zh = supplied;
             }
         }
         if (string.IsNullOrWhiteSpace(zh))

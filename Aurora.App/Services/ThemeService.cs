@@ -85,8 +85,7 @@ public static class ThemeService
         var dictionary = new ResourceDictionary { Source = uri };
         if (existing != null)
         {
-            var index = merged.IndexOf(existing);
-            merged[index] = dictionary;
+            merged[merged.IndexOf(existing)] = dictionary;
         }
         else
         {
@@ -115,10 +114,10 @@ public static class ThemeService
         Set("Color.InfoSoft", soft);
         // The gradient runs diagonally from Hover to Primary. The colour added at offset 1.0 is
         // the same for every preset.
-        var gradient = new LinearGradientBrush(preset.Hover, preset.Primary, new System.Windows.Point(0, 0), new System.Windows.Point(1, 1));
+        var gradient = new LinearGradientBrush(preset.Hover, preset.Primary, new Point(0, 0), new Point(1, 1));
         gradient.GradientStops.Add(new GradientStop(preset.Primary, 0.6));
         gradient.GradientStops.Add(new GradientStop(Color.FromRgb(0x6C, 0x6C, 0xFF), 1.0));
         res["Brush.PrimaryGradient"] = gradient;
-        res["Brush.AccentGradient"] = new LinearGradientBrush(preset.Primary, Color.FromRgb(0x7A, 0x5C, 0xFF), new System.Windows.Point(0, 0), new System.Windows.Point(1, 0));
+        res["Brush.AccentGradient"] = new LinearGradientBrush(preset.Primary, Color.FromRgb(0x7A, 0x5C, 0xFF), new Point(0, 0), new Point(1, 0));
     }
 }

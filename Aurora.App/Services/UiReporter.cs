@@ -27,7 +27,7 @@ public sealed class UiReporter : IProgressReporter
     /// </summary>
     private long _overallTotal;
     private DateTime _lastSample = DateTime.UtcNow;
-    private long _lastBytes;
+    private long _bytesSinceSample;
     private double _speed;
     private readonly DateTime _started = DateTime.UtcNow;
     private DateTime _lastEmit = DateTime.MinValue;
@@ -79,7 +79,7 @@ public sealed class UiReporter : IProgressReporter
         if (bytes <= 0) return;
         lock (_lock)
         {
-            _lastBytes += bytes;
+            _bytesSinceSample += bytes;
             var now = DateTime.UtcNow;
             // Speed is resampled at most every 0.4 s and blended 70/30 with the previous value, so
             // 1000 B/s followed by a 2000 B/s sample gives 1300 B/s. The first sample is taken as
@@ -87,9 +87,9 @@ public sealed class UiReporter : IProgressReporter
             var elapsed = (now - _lastSample).TotalSeconds;
             if (elapsed >= 0.4)
             {
-                var rate = _lastBytes / elapsed;
+                var rate = _bytesSinceSample / elapsed;
                 _speed = _speed <= 0 ? rate : _speed * 0.7 + rate * 0.3;
-                _lastBytes = 0;
+                _bytesSinceSample = 0;
                 _lastSample = now;
             }
             // With a known stage total, Done is capped at that total; with a zero total it simply

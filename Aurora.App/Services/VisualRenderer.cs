@@ -19,10 +19,10 @@ public static class VisualRenderer
         // DPI is raised with the pixel size so the element fills the bitmap: 400×300 at scale 2
         // gives 800×600 pixels at 192 DPI.
         var dpi = 96 * scale;
-        var renderer = new RenderTargetBitmap((int)Math.Ceiling(width * scale), (int)Math.Ceiling(height * scale), dpi, dpi, System.Windows.Media.PixelFormats.Pbgra32);
-        renderer.Render(element);
+        var bitmap = new RenderTargetBitmap((int)Math.Ceiling(width * scale), (int)Math.Ceiling(height * scale), dpi, dpi, System.Windows.Media.PixelFormats.Pbgra32);
+        bitmap.Render(element);
         var encoder = new PngBitmapEncoder();
-        encoder.Frames.Add(BitmapFrame.Create(renderer));
+        encoder.Frames.Add(BitmapFrame.Create(bitmap));
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         using var stream = File.Create(path);
         encoder.Save(stream);

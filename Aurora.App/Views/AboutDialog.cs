@@ -9,15 +9,15 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Aurora.App.Services;
+using Aurora.App.Views.Controls;
 
 namespace Aurora.App.Views;
 
 public sealed class AboutDialog : DialogWindow
 {
-    public AboutDialog() : base(460)
+    public AboutDialog() : base(520)
     {
         SetTitle("关于spaceCL");
-        Width = 520;
 
         // Brand mark: a gradient circle with a check path.
         var mark = new Grid { Width = 64, Height = 64, HorizontalAlignment = HorizontalAlignment.Left };
@@ -27,7 +27,7 @@ public sealed class AboutDialog : DialogWindow
         // coordinates are.
         mark.Children.Add(new System.Windows.Shapes.Path
         {
-            Data = Geometry.Parse("M4 12 L9 17 L20 6"),
+            Data = Geometry.Parse(Icons.Check),
             Stroke = Brushes.White,
             StrokeThickness = 3,
             Width = 28, Height = 28,

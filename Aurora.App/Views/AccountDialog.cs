@@ -39,7 +39,7 @@ public sealed class AccountDialog : DialogWindow
     /// </summary>
     private CancellationTokenSource? _loginCts;
 
-    public AccountDialog() : base(460)
+    public AccountDialog() : base(640)
     {
         // The list panel and both status blocks must exist before BuildAccountList and the tab
         // builders run, because those methods add these fields to the visual tree.
@@ -50,7 +50,6 @@ public sealed class AccountDialog : DialogWindow
             Margin = new Thickness(0, 10, 0, 0), Foreground = (Brush?)TryResource("Brush.TextSecondary") };
 
         SetTitle("账户管理");
-        Width = 640;
 
         // Fills the panel that was just created, then the panel is placed above the tabs.
         BuildAccountList();
@@ -92,7 +91,7 @@ public sealed class AccountDialog : DialogWindow
     private TabItem BuildOfflineTab()
     {
         var panel = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
-        panel.Children.Add(BodyText("离线账户可以游玩单机与离线服务器，用户名将作为游戏内昵称。"));
+        panel.Children.Add(TabText("离线账户可以游玩单机与离线服务器，用户名将作为游戏内昵称。"));
         panel.Children.Add(new TextBlock { Text = "用户名", FontSize = 12, Margin = new Thickness(0, 14, 0, 0), Foreground = (Brush?)TryResource("Brush.TextSecondary") });
         panel.Children.Add(_offlineName);
         var add = new Button
@@ -109,7 +108,7 @@ public sealed class AccountDialog : DialogWindow
     private TabItem BuildMicrosoftTab()
     {
         var panel = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
-        panel.Children.Add(BodyText("使用微软账户登录（设备码流程）。首次使用会打开网页并显示一个代码，输入后即可完成授权。"));
+        panel.Children.Add(TabText("使用微软账户登录（设备码流程）。首次使用会打开网页并显示一个代码，输入后即可完成授权。"));
         panel.Children.Add(new TextBlock { Text = "Azure 客户端 ID（可选）", FontSize = 12, Margin = new Thickness(0, 14, 0, 0), Foreground = (Brush?)TryResource("Brush.TextSecondary") });
         panel.Children.Add(_clientId);
         var login = new Button
@@ -134,7 +133,7 @@ public sealed class AccountDialog : DialogWindow
     private TabItem BuildAuthlibTab()
     {
         var panel = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
-        panel.Children.Add(BodyText("外置登录（authlib-injector）适用于 LittleSkin、各类皮肤站等 Yggdrasil 服务。"));
+        panel.Children.Add(TabText("外置登录（authlib-injector）适用于 LittleSkin、各类皮肤站等 Yggdrasil 服务。"));
         panel.Children.Add(new TextBlock { Text = "认证服务器地址", FontSize = 12, Margin = new Thickness(0, 14, 0, 0), Foreground = (Brush?)TryResource("Brush.TextSecondary") });
         panel.Children.Add(_authServer);
         panel.Children.Add(new TextBlock { Text = "邮箱 / 用户名", FontSize = 12, Margin = new Thickness(0, 12, 0, 0), Foreground = (Brush?)TryResource("Brush.TextSecondary") });
@@ -198,8 +197,8 @@ public sealed class AccountDialog : DialogWindow
 
             // The avatar shows the upper-cased first character of the name, or "?" when the name
             // is null or empty.
-            var head = new Border { Width = 32, Height = 32, CornerRadius = new CornerRadius(16), Background = (Brush?)TryResource("Brush.PrimaryGradient"), Child = new TextBlock { Text = string.IsNullOrEmpty(account.Name) ? "?" : account.Name.Substring(0, 1).ToUpperInvariant(), Foreground = Brushes.White, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
-            grid.Children.Add(head);
+            var avatar = new Border { Width = 32, Height = 32, CornerRadius = new CornerRadius(16), Background = (Brush?)TryResource("Brush.PrimaryGradient"), Child = new TextBlock { Text = string.IsNullOrEmpty(account.Name) ? "?" : account.Name.Substring(0, 1).ToUpperInvariant(), Foreground = Brushes.White, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
+            grid.Children.Add(avatar);
 
             var info = new StackPanel { Margin = new Thickness(10, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
             info.Children.Add(new TextBlock { Text = account.Name, FontSize = 13, FontWeight = FontWeights.SemiBold });
@@ -325,7 +324,7 @@ public sealed class AccountDialog : DialogWindow
 
             // One token covers the whole wait, so pressing Escape or starting a new attempt ends
             // polling with OperationCanceledException, which the first catch below reports.
-            Core.Account account = await App.Services.Accounts.PollDeviceCodeAsync(code, clientId, TimeSpan.FromMinutes(5), ct);
+            Account account = await App.Services.Accounts.PollDeviceCodeAsync(code, clientId, TimeSpan.FromMinutes(5), ct);
             App.Services.SaveCoreAccount(account);
             (Window.GetWindow(this) as MainWindow)?.RefreshAccount();
             BuildAccountList();
@@ -361,7 +360,7 @@ public sealed class AccountDialog : DialogWindow
         {
             // CancellationToken.None ties this request to nothing, so Escape closes the dialog
             // without cancelling it.
-            Core.Account account = await App.Services.Accounts.LoginYggdrasilAsync(server, user, pass, CancellationToken.None);
+            Account account = await App.Services.Accounts.LoginYggdrasilAsync(server, user, pass, CancellationToken.None);
             App.Services.SaveCoreAccount(account);
             (Window.GetWindow(this) as MainWindow)?.RefreshAccount();
             BuildAccountList();
@@ -386,6 +385,6 @@ public sealed class AccountDialog : DialogWindow
     /// The one-argument body text used by the tabs: wrapped text at size 12.5 in the secondary
     /// colour, with a fixed line height of 19.
     /// </summary>
-    private static TextBlock BodyText(string text) =>
+    private static TextBlock TabText(string text) =>
         new() { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = 12.5, Foreground = (Brush?)TryResource("Brush.TextSecondary"), LineHeight = 19 };
 }

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Aurora.App.Views.Controls;
 
 namespace Aurora.App.Views;
 
@@ -21,17 +22,17 @@ public sealed class MessageDialog : DialogWindow
         // listed, including an informational one, falls to the default pair.
         var (geometry, brushKey) = kind switch
         {
-            MessageKind.Success => ("M4 12 L9 17 L20 6", "Brush.Success"),
-            MessageKind.Warning => ("M12 3 L22 20 H2 Z M12 9 V14 M12 17 V18", "Brush.Warning"),
-            MessageKind.Error => ("M12 3 L22 20 H2 Z M12 9 V14 M12 17 V18", "Brush.Danger"),
-            _ => ("M12 3 A9 9 0 1 0 12 21 A9 9 0 1 0 12 3 Z M12 10 V16 M12 7 V8", "Brush.Primary")
+            MessageKind.Success => (Icons.Check, "Brush.Success"),
+            MessageKind.Warning => (Icons.Warn, "Brush.Warning"),
+            MessageKind.Error => (Icons.Warn, "Brush.Danger"),
+            _ => (Icons.Info, "Brush.Primary")
         };
-        // If the lookup does not yield a Brush, color is null, and the badge and icon are drawn
+        // If the lookup does not yield a Brush, brush is null, and the badge and icon are drawn
         // without fill or stroke.
-        var color = TryResource(brushKey) as Brush;
+        var brush = TryResource(brushKey) as Brush;
         // The badge is a faded copy of the brush, so the low opacity does not also fade the icon
         // drawn inside it.
-        var faded = color?.Clone();
+        var faded = brush?.Clone();
         if (faded != null) faded.Opacity = 0.14;
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -43,7 +44,7 @@ public sealed class MessageDialog : DialogWindow
         };
         var icon = new Path
         {
-            Data = Geometry.Parse(geometry), Stroke = color, StrokeThickness = 1.9,
+            Data = Geometry.Parse(geometry), Stroke = brush, StrokeThickness = 1.9,
             Width = 16, Height = 16, Stretch = Stretch.Uniform,
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
         };

@@ -35,7 +35,7 @@ public sealed class ProgressDialog : DialogWindow
         AddBody(_numbers);
         AddBody(_detail);
         _cancel = AddButton("取消", false, Cancel);
-        _reporter.Changed += Show;
+        _reporter.Changed += ShowSnapshot;
         Closing += (_, e) =>
         {
             if (_finished) return;
@@ -77,7 +77,7 @@ public sealed class ProgressDialog : DialogWindow
     /// The bar follows the overall fraction when the reporter knows one, else the stage's, and
     /// spins while neither is known.
     /// </summary>
-    private void Show(ProgressSnapshot snapshot)
+    private void ShowSnapshot(ProgressSnapshot snapshot)
     {
         if (!_cts.IsCancellationRequested) _stage.Text = string.IsNullOrEmpty(snapshot.StageText) ? "正在处理…" : snapshot.StageText;
         var fraction = snapshot.Overall > 0 ? snapshot.Overall : snapshot.Fraction;

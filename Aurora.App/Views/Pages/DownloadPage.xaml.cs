@@ -267,26 +267,26 @@ public partial class DownloadPage : UserControl, IPageLifecycle, IThemed
         // InstallButton is disabled during ProgressDialog.Run and re-enabled once it returns,
         // whatever the result.
         InstallButton.IsEnabled = false;
-        var installed = ProgressDialog.Run(Window.GetWindow(this), title,
+        var installedId = ProgressDialog.Run(Window.GetWindow(this), title,
             async (reporter, ct) => kind == InstallKind.Vanilla
                 ? await PageContext.Launcher.InstallVanillaAsync(item.Id, reporter, ct)
                 : await PageContext.Launcher.InstallLoaderAsync(item.Id, kind, loaderVersion!, reporter, ct));
         InstallButton.IsEnabled = true;
         // A non-empty id returned by the install is treated as success. Null or empty ends with no
         // further action here.
-        if (!string.IsNullOrEmpty(installed))
+        if (!string.IsNullOrEmpty(installedId))
         {
             item.Installed = true;
-            PageContext.Toast("安装完成：" + installed, ToastKind.Success);
+            PageContext.Toast("安装完成：" + installedId, ToastKind.Success);
             // Reload rescans local versions, so the Installed flags and the row buttons pick up
             // the new version.
             Reload();
-            PageContext.Launcher.SetStatus("已安装 " + installed);
-            if (Ui.Confirm("安装完成", "「" + installed + "」已准备就绪。\n要回到首页启动游戏吗？",
+            PageContext.Launcher.SetStatus("已安装 " + installedId);
+            if (Ui.Confirm("安装完成", "「" + installedId + "」已准备就绪。\n要回到首页启动游戏吗？",
                     "立即启动", "稍后", false))
             {
                 // Saves the installed id as LastVersion before navigating home.
-                PageContext.Services.Config.LastVersion = installed;
+                PageContext.Services.Config.LastVersion = installedId;
                 PageContext.Services.Config.Save();
                 Shell?.Navigate("home", true);
             }
@@ -342,7 +342,7 @@ public partial class DownloadPage : UserControl, IPageLifecycle, IThemed
             : Brushes.Transparent;
         button.Foreground = active ? Brushes.White : (Brush)Application.Current.FindResource("Brush.TextSecondary")!;
         button.BorderBrush = active ? Brushes.Transparent : (Brush)Application.Current.FindResource("Brush.Border")!;
-        button.BorderThickness = new System.Windows.Thickness(1);
+        button.BorderThickness = new Thickness(1);
     }
 }
 

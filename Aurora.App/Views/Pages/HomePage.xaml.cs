@@ -321,7 +321,7 @@ public partial class HomePage : UserControl, IPageLifecycle, IThemed, IAccountAw
     /// gives "42%"; with Total of zero or less the bar spins and the label shows the stage's string
     /// form.
     /// </summary>
-    private void OnProgress(Core.ProgressSnapshot snapshot)
+    private void OnProgress(ProgressSnapshot snapshot)
     {
         LaunchProgressPanel.Visibility = Visibility.Visible;
         ProgressStage.Text = snapshot.StageText;
@@ -348,10 +348,9 @@ public partial class HomePage : UserControl, IPageLifecycle, IThemed, IAccountAw
     {
         _ = Dispatcher.InvokeAsync(() =>
         {
-            var matched = _selected is not null && _selected.Id == session.VersionId;
-            if (matched)
+            if (_selected is not null && _selected.Id == session.VersionId)
             {
-                _selected!.IsRunning = false;
+                _selected.IsRunning = false;
                 SetStatus(code == 0 ? "游戏已退出" : $"游戏异常退出（{code}）", false);
                 PlayText.Text = "启动游戏";
             }

@@ -158,7 +158,6 @@ public partial class InstancesPage : UserControl, IPageLifecycle
         LaunchButton.IsEnabled = false;
         try
         {
-            var reporter = new UiReporter();
             var parent = Window.GetWindow(this);
             // The id is copied now, so the background preparation doesn't read _selected if the
             // selection changes.
@@ -251,11 +250,10 @@ public partial class InstancesPage : UserControl, IPageLifecycle
         }
         try
         {
-            var was = mod.Enabled;
             // The IsChecked binding is OneWay, so the toggle's own flip is not trusted. The action
             // follows the stored Enabled flag, and LoadMods then redraws every row from the
             // rescanned state.
-            var result = was ? PageContext.Services.Mods.Disable(mod.Entry) : PageContext.Services.Mods.Enable(mod.Entry);
+            var result = mod.Enabled ? PageContext.Services.Mods.Disable(mod.Entry) : PageContext.Services.Mods.Enable(mod.Entry);
             PageContext.Toast((result.Enabled ? "已启用 " : "已禁用 ") + result.FileName, ToastKind.Info);
             LoadMods();
         }
@@ -364,16 +362,16 @@ public partial class InstancesPage : UserControl, IPageLifecycle
 
         var path = dialog.FileName;
         var parent = Window.GetWindow(this);
-        var key = ProgressDialog.Run(parent, "正在导入整合包",
+        var instanceId = ProgressDialog.Run(parent, "正在导入整合包",
             (reporter, ct) => PageContext.Launcher.InstallModpackAsync(path, instanceName, reporter, ct));
-        // An empty or null key means no instance was installed, so nothing is refreshed or saved.
-        if (!string.IsNullOrEmpty(key))
+        // An empty or null id means no instance was installed, so nothing is refreshed or saved.
+        if (!string.IsNullOrEmpty(instanceId))
         {
-            PageContext.Toast("整合包已安装为实例 " + key, ToastKind.Success);
+            PageContext.Toast("整合包已安装为实例 " + instanceId, ToastKind.Success);
             Reload();
             // Saved as the last-used instance, so later reloads can pick it when nothing else is
             // selected.
-            PageContext.Services.Config.LastVersion = key;
+            PageContext.Services.Config.LastVersion = instanceId;
             PageContext.Services.Config.Save();
         }
     }

@@ -202,7 +202,7 @@ public partial class ResourcePage : UserControl, IPageLifecycle
             bitmap.StreamSource = new System.IO.MemoryStream(data);
             bitmap.EndInit();
             bitmap.Freeze();
-            await System.Windows.Application.Current.Dispatcher.InvokeAsync(() => card.Icon = bitmap);
+            await Application.Current.Dispatcher.InvokeAsync(() => card.Icon = bitmap);
         }
         catch { /* icons are cosmetic */ }
     }
@@ -251,15 +251,14 @@ public partial class ResourcePage : UserControl, IPageLifecycle
         };
         if (dialog.ShowDialog() != true) { PageContext.Services.Config.Save(); return; }
 
-        var report = new UiReporter();
         // A null result from the progress dialog skips the success toast; otherwise its Count is
         // reported as files installed.
-        var installed2 = ProgressDialog.Run(
+        var installedFiles = ProgressDialog.Run(
             Window.GetWindow(this), "安装 " + card.Title,
             (r, ct) => PageContext.Launcher.InstallModAsync(card.Id, card.ProjectType, current.Id, gameVersion, loader, r, ct));
-        if (installed2 is not null)
+        if (installedFiles is not null)
         {
-            PageContext.Toast($"已安装 {card.Title}（{installed2.Count} 个文件）", ToastKind.Success);
+            PageContext.Toast($"已安装 {card.Title}（{installedFiles.Count} 个文件）", ToastKind.Success);
             PageContext.Launcher.SetStatus("已安装 " + card.Title);
         }
     }

@@ -100,7 +100,7 @@ public partial class SettingsPage : UserControl, IPageLifecycle
         // Any failure, or a result of zero or less, falls back to 8192 MB.
         try
         {
-            var info = System.GC.GetGCMemoryInfo();
+            var info = GC.GetGCMemoryInfo();
             var bytes = info.TotalAvailableMemoryBytes;
             // Integer division by 1048576 converts bytes to MB, and 512 is then added to the
             // result.
@@ -372,8 +372,7 @@ public partial class SettingsPage : UserControl, IPageLifecycle
         ring.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
         ring.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
         ring.AppendChild(face);
-        var template = new ControlTemplate(typeof(Button)) { VisualTree = ring };
-        return template;
+        return new ControlTemplate(typeof(Button)) { VisualTree = ring };
     }
 
     // ---------------------- 关于 ----------------------
