@@ -37,7 +37,7 @@ public static class JsonNodeExtensions
 }
 
 /// <summary>
-/// VersionRepository 用的静态读法：接受可空节点，转给 JsonNodeExtensions 的同名读取器。
+/// 静态读法：接受可空节点，转给 JsonNodeExtensions 里对应的读取器。
 /// </summary>
 public static class JsonUtil
 {

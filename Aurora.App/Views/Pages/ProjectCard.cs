@@ -1,5 +1,5 @@
 /*
- * A display model for one project result on the download page. Fixed data is set once through init
+ * A display model for one project result on the resource page. Fixed data is set once through init
  * properties, and the computed properties turn it into the text the UI shows. Only Icon raises
  * change notification, so it can be filled in after the card appears.
  */
