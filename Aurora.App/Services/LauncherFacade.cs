@@ -252,7 +252,7 @@ public sealed class LauncherFacade
     {
         // With isolation on, or for an isolated instance, mods go under versions/<versionId>
         // instead of the shared game directory.
-        var dir = Path.GetDirectoryName(Services.ModsDirectory(versionId, Config.IsolateVersions))!;
+        var dir = Path.GetDirectoryName(ModsDirectory(versionId))!;
         return await Services.Modrinth.InstallAsync(projectId, projectType, dir, gameVersion, loader, reporter, ct);
     }
 
@@ -286,7 +286,7 @@ public sealed class LauncherFacade
 
     public List<ModEntry> ScanMods(string versionId)
     {
-        return Services.Mods.Scan(Services.ModsDirectory(versionId, Config.IsolateVersions));
+        return Services.Mods.Scan(ModsDirectory(versionId));
     }
 
     public string ModsDirectory(string versionId) => Services.ModsDirectory(versionId, Config.IsolateVersions);

@@ -27,7 +27,7 @@ public sealed class AboutDialog : DialogWindow
         // coordinates are.
         mark.Children.Add(new System.Windows.Shapes.Path
         {
-            Data = Geometry.Parse(Icons.Check),
+            Data = Icons.Make(Icons.Check),
             Stroke = Brushes.White,
             StrokeThickness = 3,
             Width = 28, Height = 28,

@@ -44,7 +44,7 @@ public sealed class MessageDialog : DialogWindow
         };
         var icon = new Path
         {
-            Data = Geometry.Parse(geometry), Stroke = brush, StrokeThickness = 1.9,
+            Data = Icons.Make(geometry), Stroke = brush, StrokeThickness = 1.9,
             Width = 16, Height = 16, Stretch = Stretch.Uniform,
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
         };
